@@ -174,7 +174,7 @@ public sealed class MainViewModel : BaseViewModel
     }
 
     /// <summary>True when this company files US sales tax rather than GST.</summary>
-    public bool IsUsEdition => ActiveContext?.Business.TaxRegime == TaxRegime.Us;
+    public bool IsUsEdition => ActiveContext?.Business.TaxRegime == TaxRegime.UsSalesTax;
 
     /// <summary>The sidebar tile / page title for the tax centre, spelled in the
     /// company's own tax regime.</summary>

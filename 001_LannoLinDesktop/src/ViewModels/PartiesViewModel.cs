@@ -57,7 +57,7 @@ public sealed class PartiesViewModel : BaseViewModel
         get => _partyGstin;
         set => SetProperty(ref _partyGstin, value);
     }
-    public bool IsUs => _ctx.Business.TaxRegime == TaxRegime.SalesTaxUs;
+    public bool IsUs => _ctx.Business.TaxRegime == TaxRegime.UsSalesTax;
     public bool IsIndia => !IsUs;
     public bool PartyIsTaxExempt
     {
@@ -270,7 +270,7 @@ public sealed class PartiesViewModel : BaseViewModel
             // US businesses. The party takes the business's own state name and code, and the last
             // argument opens it with a 0 balance.
             var customer = await party.CreateCustomerAsync(_ctx.Business.Id, PartyName, PartyMobile, IsUs ? null : PartyGstin,
-                PartyAddress, _ctx.Business.StateName, _ctx.Business.StateCode, 0m, taxExempt: IsUs && PartyIsTaxExempt, taxExemptionCertificate: PartyExemptionCertificate);
+                PartyAddress, _ctx.Business.StateName, _ctx.Business.StateCode, 0m, isSalesTaxExempt: IsUs && PartyIsTaxExempt, taxExemptionCertificate: PartyExemptionCertificate);
             Feedback = $"Customer '{customer.Name}' added.";
             _notify(Feedback);
             // The form is cleared before reloading, so LoadAsync finds no prior selection and the
@@ -306,7 +306,7 @@ public sealed class PartiesViewModel : BaseViewModel
             // With no selection the method returns without a message or reload.
             if (SelectedCustomer is not null)
                 await party.UpdateCustomerAsync(_ctx.Business.Id, SelectedCustomer.Id, PartyName, PartyMobile,
-                    IsUs ? null : PartyGstin, PartyAddress, taxExempt: IsUs && PartyIsTaxExempt, taxExemptionCertificate: PartyExemptionCertificate);
+                    IsUs ? null : PartyGstin, PartyAddress, isSalesTaxExempt: IsUs && PartyIsTaxExempt, taxExemptionCertificate: PartyExemptionCertificate);
             else if (SelectedSupplier is not null)
                 await party.UpdateSupplierAsync(_ctx.Business.Id, SelectedSupplier.Id, PartyName, PartyMobile,
                     IsUs ? null : PartyGstin, PartyAddress);

@@ -43,6 +43,8 @@ public sealed class ProductsViewModel : BaseViewModel
     public decimal NewGstRate { get; set; } = 18m;
     public string NewHsn { get; set; } = string.Empty;
     public decimal NewOpeningStock { get; set; }
+    public decimal NewMinStock { get; set; }
+    public bool NewTrackStock { get; set; } = true;
     public bool NewTrackBatches { get; set; }
     public bool NewTrackExpiry { get; set; }
     public bool NewIsSalesTaxExempt { get; set; }
@@ -162,23 +164,23 @@ public sealed class ProductsViewModel : BaseViewModel
                 FinancialYearId: _ctx.CurrentFinancialYear.Id,
                 Name: NewName,
                 Sku: NewSku,
-                Barcode: NewBarcode,
+                PrimaryBarcode: NewBarcode,
                 ProductType: ProductType.Goods,
                 BaseUnitId: SelectedUnit.Id,
                 HsnSacCode: NewHsn,
                 GstRatePercent: NewGstRate,
-                GstCessRatePercent: 0m,
+                CessRatePercent: 0m,
                 PurchasePrice: NewPurchasePrice,
                 SellingPrice: NewSellingPrice,
                 WholesalePrice: NewSellingPrice,
                 Mrp: NewMrp > 0m ? NewMrp : NewSellingPrice,
-                IsPriceIncludesTax: false,
-                MidLevelMarkupPercent: 5m,
-                IsActive: true,
+                IsTaxInclusive: false,
+                MinimumStockLevel: NewMinStock,
+                TrackStock: NewTrackStock,
                 TrackBatches: NewTrackBatches,
                 TrackExpiry: NewTrackExpiry,
-                OpeningStock: NewOpeningStock,
-                SalesTaxExempt: IsUs && NewIsSalesTaxExempt));
+                OpeningStockQty: NewOpeningStock,
+                IsSalesTaxExempt: IsUs && NewIsSalesTaxExempt));
 
             Feedback = $"Product '{product.Name}' ({product.Sku}) created.";
             _notify(Feedback);
@@ -211,6 +213,8 @@ public sealed class ProductsViewModel : BaseViewModel
         {
             using var scope = _services.CreateScope();
             var service = scope.ServiceProvider.GetRequiredService<IProductService>();
+            var db = scope.ServiceProvider.GetRequiredService<IEllaVanDbContext>();
+            var isTaxInclusive = await db.Products.Where(p => p.Id == SelectedProduct.Id).Select(p => p.IsTaxInclusive).FirstAsync();
             var updated = await service.UpdateProductAsync(new UpdateProductRequest(
                 BusinessId: _ctx.Business.Id,
                 ProductId: SelectedProduct.Id,
@@ -222,8 +226,8 @@ public sealed class ProductsViewModel : BaseViewModel
                 WholesalePrice: EditSellingPrice,
                 Mrp: EditMrp,
                 MinimumStockLevel: EditMinStock,
-                TrackBatches: false,
-                ModifiedByUserId: _currentUserId));
+                IsTaxInclusive: isTaxInclusive,
+                ActorUserId: _currentUserId));
             Feedback = $"Updated '{updated.Name}' ({updated.Sku}).";
             _notify(Feedback);
             await LoadAsync();

@@ -83,18 +83,18 @@ public sealed class ReturnsAndTransfersViewModel : BaseViewModel
         var prod = scope.ServiceProvider.GetRequiredService<IProductService>();
 
         FinalizedSales.Clear();
-        // Only the 30 newest finalized sales orders of the active business are offered, with items
+        // Only the 30 newest finalized sales invoices and bills of the active business are offered, with items
         // and products loaded eagerly. Items of older sales cannot be picked on this page.
         foreach (var s in await db.SalesInvoices.Include(x => x.Items).ThenInclude(i => i.Product)
-            .Where(x => x.BusinessId == _ctx.Business.Id && x.Status == DocumentStatus.Finalized && x.DocumentType == SalesDocumentType.SalesOrder)
+            .Where(x => x.BusinessId == _ctx.Business.Id && x.Status == DocumentStatus.Finalized && (x.DocumentType == SalesDocumentType.TaxInvoice || x.DocumentType == SalesDocumentType.BillOfSupply))
             .OrderByDescending(x => x.CreatedAtUtc).Take(30).ToListAsync())
             FinalizedSales.Add(s);
 
         FinalizedPurchases.Clear();
-        // Same rule as sales: the 30 newest finalized purchase orders, with items and products
+        // Same rule as sales: the 30 newest finalized purchase invoices, with items and products
         // eagerly loaded.
         foreach (var p in await db.PurchaseInvoices.Include(x => x.Items).ThenInclude(i => i.Product)
-            .Where(x => x.BusinessId == _ctx.Business.Id && x.Status == DocumentStatus.Finalized && x.DocumentType == PurchaseDocumentType.PurchaseOrder)
+            .Where(x => x.BusinessId == _ctx.Business.Id && x.Status == DocumentStatus.Finalized && x.DocumentType == PurchaseDocumentType.PurchaseInvoice)
             .OrderByDescending(x => x.CreatedAtUtc).Take(30).ToListAsync())
             FinalizedPurchases.Add(p);
 

@@ -72,7 +72,7 @@ public sealed class SalesHistoryViewModel : BaseViewModel
         // Voided and draft bills never appear. An empty or whitespace-only query matches
         // everything, and at most 200 matches are listed.
         foreach (var s in recent
-                     .Where(s => s.Status != DocumentStatus.Voided && s.Status != DocumentStatus.Draft)
+                     .Where(s => s.Status != DocumentStatus.Held && s.Status != DocumentStatus.Draft)
                      .Where(s => q.Length == 0
                                  || s.InvoiceNumber.Contains(q, StringComparison.OrdinalIgnoreCase)
                                  || (s.Customer?.Name ?? string.Empty).Contains(q, StringComparison.OrdinalIgnoreCase)
@@ -130,7 +130,7 @@ public sealed class SalesHistoryViewModel : BaseViewModel
             var receipt = sp.GetRequiredService<IThermalReceiptService>();
             // Any paper size other than 58mm falls back to the 80mm layout, and the preview uses
             // it too.
-            var w = settings.PaperSize == InvoicePaperSize.Thermal58mm ? ThermalPaperWidth.ThermalPaperWidth58mm : ThermalPaperWidth.ThermalPaperWidth80mm;
+            var w = settings.PaperSize == InvoicePaperSize.Thermal58mm ? ThermalPaperWidth.Width58mm : ThermalPaperWidth.Width80mm;
 
             // Raw ESC/POS bytes are sent only when a thermal size and a printer name are both
             // configured. Otherwise a text preview is shown instead.

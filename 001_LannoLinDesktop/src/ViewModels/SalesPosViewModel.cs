@@ -94,7 +94,7 @@ public sealed class SalesPosViewModel : BaseViewModel
     public decimal GrandTotal { get => _grandTotal; set => SetProperty(ref _grandTotal, value); }
     public decimal TotalTax { get => _totalTax; set => SetProperty(ref _totalTax, value); }
 
-    public bool IsUs => _ctx.Business.TaxRegime == TaxRegime.Us;
+    public bool IsUs => _ctx.Business.TaxRegime == TaxRegime.UsSalesTax;
     public bool IsIndia => !IsUs;
 
     /// <summary>US sales-tax jurisdictions, loaded when the business is US.</summary>
@@ -133,18 +133,35 @@ public sealed class SalesPosViewModel : BaseViewModel
     public AsyncRelayCommand ExportLastPdfCommand { get; }
     public RelayCommand PreviewThermalCommand { get; }
 
+    public SalesPosViewModel(IServiceProvider services, ActiveBusinessContext ctx, Action<string> notify)
+    {
+        _services = services;
+        _ctx = ctx;
+        _notify = notify;
+        SearchCommand = new AsyncRelayCommand(_ => SearchProductsAsync());
+        SearchCustomersCommand = new AsyncRelayCommand(_ => SearchCustomersAsync());
+        QuickAddCustomerCommand = new AsyncRelayCommand(_ => QuickAddCustomerAsync());
+        AddProductCommand = new RelayCommand(p => AddToCart(p as ProductListItem));
+        RemoveCartItemCommand = new RelayCommand(p => RemoveFromCart(p as CartItemViewModel));
+        FinalizeSaleCommand = new AsyncRelayCommand(_ => FinalizeSaleAsync());
+        HoldBillCommand = new AsyncRelayCommand(_ => HoldBillAsync());
+        ResumeHeldBillCommand = new AsyncRelayCommand(_ => ResumeHeldBillAsync());
+        ExportLastPdfCommand = new AsyncRelayCommand(_ => ExportLastPdfAsync());
+        PreviewThermalCommand = new RelayCommand(_ => PreviewThermal());
+    }
+
     public async Task LoadAsync()
     {
         // US businesses and GST-registered Indian businesses issue invoices; all others issue
         // informal bills.
-        SelectedDocumentType = (IsUs || _ctx.Business.IsGstRegistered) ? SalesDocumentType.Invoice : SalesDocumentType.InformalBill;
+        SelectedDocumentType = (IsUs || _ctx.Business.IsGstRegistered) ? SalesDocumentType.TaxInvoice : SalesDocumentType.BillOfSupply;
 
         if (IsUs)
         {
             using var scope = _services.CreateScope();
             var juris = scope.ServiceProvider.GetRequiredService<ISalesTaxJurisdictionService>();
             Jurisdictions.Clear();
-            foreach (var j in await juris.ListAsync(_ctx.Business.Id, onlyActive: true))
+            foreach (var j in await juris.ListAsync(_ctx.Business.Id, activeOnly: true))
                 Jurisdictions.Add(j);
             // The default jurisdiction is preferred, then the first active one. The selection
             // stays null when there are none.
@@ -432,11 +449,11 @@ public sealed class SalesPosViewModel : BaseViewModel
 
             var request = new CreateSaleRequest(
                 _ctx.Business.Id, _ctx.DefaultBranch.Id, _ctx.DefaultWarehouse.Id, _ctx.CurrentFinancialYear.Id,
-                SelectedCustomer.Id, IsUs || _ctx.Business.IsGstRegistered ? SalesDocumentType.Invoice : SalesDocumentType.InformalBill,
+                SelectedCustomer.Id, IsUs || _ctx.Business.IsGstRegistered ? SalesDocumentType.TaxInvoice : SalesDocumentType.BillOfSupply,
                 DateOnly.FromDateTime(DateTime.Today), null, 0, PaidAmount, SelectedPaymentMode, null, lines,
-                TaxJurisdictionId: IsUs ? SelectedJurisdiction?.Id : null,
+                SalesTaxJurisdictionId: IsUs ? SelectedJurisdiction?.Id : null,
                 IsTaxExemptSale: IsUs && IsTaxExemptSale,
-                ExemptionCertificate: IsUs && IsTaxExemptSale ? ExemptionCertificate : null);
+                TaxExemptionCertificate: IsUs && IsTaxExemptSale ? ExemptionCertificate : null);
 
             var invoice = await salesService.FinalizeSaleAsync(request);
             // The invoice is reloaded with its details so the PDF and thermal output have the
@@ -482,8 +499,8 @@ public sealed class SalesPosViewModel : BaseViewModel
             var raw = scope.ServiceProvider.GetRequiredService<LannoLin.Infrastructure.Printing.IRawPrinterService>();
             // Any thermal size other than 58mm is printed at 80mm width.
             var paper = settings.PaperSize == InvoicePaperSize.Thermal58mm
-                ? LannoLin.Infrastructure.Printing.ThermalPaperWidth.Mm58
-                : LannoLin.Infrastructure.Printing.ThermalPaperWidth.Mm80;
+                ? LannoLin.Infrastructure.Printing.ThermalPaperWidth.Width58mm
+                : LannoLin.Infrastructure.Printing.ThermalPaperWidth.Width80mm;
             var bytes = thermal.BuildEscPosPayload(_ctx.Business, invoice, paper);
             var ok = raw.SendBytesToPrinter(settings.PrinterName, bytes, $"Invoice {invoice.InvoiceNumber}");
             return ok ? $" Printed to {settings.PrinterName}." : $" (Printer '{settings.PrinterName}' failed.)";
@@ -565,7 +582,7 @@ public sealed class SalesPosViewModel : BaseViewModel
         var thermal = scope.ServiceProvider.GetRequiredService<LannoLin.Infrastructure.Printing.IThermalReceiptService>();
         // The preview always uses 80mm width, whatever paper size is set in the printer settings.
         var preview = thermal.BuildReceiptPreview(_ctx.Business, LastInvoice,
-            LannoLin.Infrastructure.Printing.ThermalPaperWidth.Mm80);
+            LannoLin.Infrastructure.Printing.ThermalPaperWidth.Width80mm);
         System.Windows.MessageBox.Show(preview, $"Thermal Receipt Preview (80mm) — {LastInvoice.InvoiceNumber}");
     }
 }

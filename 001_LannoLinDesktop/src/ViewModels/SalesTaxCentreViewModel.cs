@@ -178,7 +178,7 @@ public sealed class SalesTaxCentreViewModel : BaseViewModel
         var jurisdictions = scope.ServiceProvider.GetRequiredService<ISalesTaxJurisdictionService>();
         // Only active locations are listed, so a location saved as inactive disappears from the
         // list after reload.
-        foreach (var j in await jurisdictions.ListAsync(_ctx.Business.Id, includeInactive: false))
+        foreach (var j in await jurisdictions.ListAsync(_ctx.Business.Id, activeOnly: true))
             Locations.Add(j);
 
         Status = $"{from:MM/dd/yyyy} – {to:MM/dd/yyyy}";

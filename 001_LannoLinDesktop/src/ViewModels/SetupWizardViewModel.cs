@@ -186,9 +186,9 @@ public sealed class SetupWizardViewModel : BaseViewModel
                 InvoicePrefix: InvoicePrefix,
                 AdminUsername: AdminUsername,
                 AdminPassword: AdminPassword,
-                TaxRegime: IsUs ? TaxRegime.UsSalesTax : TaxRegime.India,
-                Ein: IsUs ? Ein : null,
-                UsTax: usTax
+                TaxRegime: IsUs ? TaxRegime.UsSalesTax : TaxRegime.IndiaGst,
+                TaxRegistrationNumber: IsUs ? Ein : null,
+                UsTaxLocation: usTax
             );
 
             var ctx = await setupService.CompleteInitialSetupAsync(request);

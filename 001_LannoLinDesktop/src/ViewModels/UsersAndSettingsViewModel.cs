@@ -57,7 +57,7 @@ public sealed class UsersAndSettingsViewModel : BaseViewModel
     private bool _autoPrintOnFinalize;
     private bool _isGstRegistered;
 
-    private InvoiceTemplateStyle _selectedTemplateStyle = InvoiceTemplateStyle.Professional;
+    private InvoiceTemplateStyle _selectedTemplateStyle = InvoiceTemplateStyle.ClassicBlue;
     private string _templateAccentHex = "#1D4ED8";
     private string _templateHeaderTitle = string.Empty;
     private string _templateFooterTerms = "Thank you for your business!";

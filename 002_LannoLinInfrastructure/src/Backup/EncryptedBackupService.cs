@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -113,7 +114,7 @@ public sealed class EncryptedBackupService : IBackupService
             {
                 BusinessId = businessId,
                 BackupDateUtc = DateTime.UtcNow,
-                ProviderType = LannoLin.Domain.Enums.BackupProviderType.LocalFolder,
+                ProviderType = LannoLin.Domain.Enums.BackupProviderType.Local,
                 FileName = finalEncName,
                 LocalPath = finalEncPath,
                 SizeBytes = fileInfo.Length,

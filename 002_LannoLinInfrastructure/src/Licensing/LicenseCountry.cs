@@ -8,7 +8,7 @@ namespace LannoLin.Infrastructure.Licensing;
 /// </summary>
 public static class LicenseCountry
 {
-    public static string For(TaxRegime regime) => regime == TaxRegime.Usa ? "US" : "IN";
+    public static string For(TaxRegime regime) => regime == TaxRegime.UsSalesTax ? "US" : "IN";
 
     public static string Normalize(string cty) =>
         string.Equals(cty, "US", StringComparison.OrdinalIgnoreCase) ? "US" : "IN";
@@ -23,7 +23,7 @@ public static class LicenseCountry
 
     public static string MismatchMessage(string cty, TaxRegime regime)
     {
-        var forBusiness = regime == TaxRegime.Usa ? "the United States" : "India";
+        var forBusiness = regime == TaxRegime.UsSalesTax ? "the United States" : "India";
         return $"This licence is for the {EditionName(cty)}, but this business is set up for {forBusiness}. " +
                $"Billing is paused. Contact RS Apps Studio support to change the licence country.";
     }

@@ -88,7 +88,7 @@ public sealed class OfflineLicenseService : ILicenseService
         if (state.Status != LicenseStatus.Trial)
             return new LicenseEvaluation(LicenseStatus.Expired, state.PlanName, state.ExpiresAtUtc, 0, false,
                 "Your licence is no longer active on this PC. You can still view and export your data. " +
-                "Activate a licence key to continue billing.");
+                "Activate a licence key to continue billing.", false);
 
         // Unactivated PC: free trial.
         var trialStart = state.IssuedAtUtc;
@@ -106,7 +106,7 @@ public sealed class OfflineLicenseService : ILicenseService
                 true, null);
         }
         return new LicenseEvaluation(LicenseStatus.Expired, "Free trial", trialEnd, 0, false,
-            "Your free trial has ended. You can still view and export your data. Activate a licence key to continue billing.");
+            "Your free trial has ended. You can still view and export your data. Activate a licence key to continue billing.", false);
     }
 
     /// <summary>Evaluates an activated PC from its server-signed entitlement (verified locally, no network).</summary>
@@ -117,31 +117,31 @@ public sealed class OfflineLicenseService : ILicenseService
         var ent = VerifyToken(state.SignedEntitlementPayload!);
         if (ent is null || !string.Equals(ent.Product, _opt.Product, StringComparison.Ordinal))
             return new LicenseEvaluation(LicenseStatus.Expired, state.PlanName, now, 0, false,
-                "Licence data could not be verified. Please activate your licence key again.");
+                "Licence data could not be verified. Please activate your licence key again.", false);
         if (!string.Equals(ent.Device, GetDeviceFingerprint(), StringComparison.Ordinal))
             return new LicenseEvaluation(LicenseStatus.Expired, ent.Plan, ent.ExpiresAtUtc, 0, false,
-                "This licence was activated on a different PC. Activate your licence key on this PC.");
+                "This licence was activated on a different PC. Activate your licence key on this PC.", false);
         // Expiry is checked before the re-verify deadline, so an expired licence reports expiry
         // rather than suspension.
         if (ent.ExpiresAtUtc <= now)
             return new LicenseEvaluation(LicenseStatus.Expired, ent.Plan, ent.ExpiresAtUtc, 0, false,
-                "Your licence has expired. You can still view and export your data. Renew at valvafen.com, then activate again.");
+                "Your licence has expired. You can still view and export your data. Renew at valvafen.com, then activate again.", false);
 
         var daysLeft = DaysLeft(ent.ExpiresAtUtc, now);
         // Past the verify-by time the licence is suspended, not expired; a successful refresh
         // restores it.
         if (ent.VerifyByUtc <= now)
-            return new LicenseEvaluation(LicenseStatus.Suspended, ent.Plan, ent.ExpiresAtUtc, daysLeft, false,
-                "Please connect to the internet once so LannoLin can re-verify your licence. Billing is paused until then.");
+            return new LicenseEvaluation(LicenseStatus.VerificationRequired, ent.Plan, ent.ExpiresAtUtc, daysLeft, false,
+                "Please connect to the internet once so LannoLin can re-verify your licence. Billing is paused until then.", false);
 
         var warn = DaysLeft(ent.VerifyByUtc, now);
-        // Inside the refresh window the status becomes GracePeriod and the refresh flag is raised,
+        // Inside the refresh window the status becomes OfflineGrace and the refresh flag is raised,
         // though billing stays allowed.
         var needsRefresh = warn <= _opt.RefreshWhenDaysLeft;
         var message = !needsRefresh
             ? $"Active ({daysLeft} days left)."
             : $"Active ({daysLeft} days left). Connect to the internet within {warn} day{(warn == 1 ? "" : "s")} to re-verify.";
-        return new LicenseEvaluation(needsRefresh ? LicenseStatus.GracePeriod : LicenseStatus.Active,
+        return new LicenseEvaluation(needsRefresh ? LicenseStatus.OfflineGrace : LicenseStatus.Active,
             ent.Plan, ent.ExpiresAtUtc, daysLeft, needsRefresh, message, true, LicenseCountry.Normalize(ent.Country));
     }
 
@@ -243,7 +243,7 @@ public sealed class OfflineLicenseService : ILicenseService
                 state.ExpiresAtUtc = now;
                 state.UpdatedAtUtc = now;
                 await _db.SaveChangesAsync(ct);
-                return new LicenseEvaluation(LicenseStatus.Expired, state.PlanName, now, 0, false, reason);
+                return new LicenseEvaluation(LicenseStatus.Expired, state.PlanName, now, 0, false, reason, false);
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)

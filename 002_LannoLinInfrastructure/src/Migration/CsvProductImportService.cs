@@ -98,19 +98,19 @@ public sealed class CsvProductImportService : ICsvProductImportService
                 (
                     businessId, branchId, warehouseId, financialYearId,
                     name, sku,
-                    string.IsNullOrWhiteSpace(category) ? null : category,
-                    ProductType.GoodsTradable,
+                    string.Empty,
+                    ProductType.Goods,
                     defaultUnit.Id,
                     string.IsNullOrWhiteSpace(hsn) ? null : hsn,
-                    purchasePrice,
+                    gst,
                     0m,
+                    purchasePrice,
                     retailPrice,
                     mrp,
                     mrp,
-                    opening,
                     false, 5m, true,
                     false, false,
-                    gst,
+                    opening,
                     null, null, false
                 ), ct);
 

@@ -5,7 +5,6 @@ using LannoLin.Application.Services;
 using LannoLin.Domain.Common;
 using LannoLin.Domain.Entities;
 using LannoLin.Domain.Enums;
-using LannoLin.Infrastructure.ImportExport;
 
 namespace LannoLin.Infrastructure.Migration;
 
@@ -103,27 +102,24 @@ public sealed class TallyXmlMigrationAdapter : ITallyXmlMigrationAdapter
                     BranchId: branchId,
                     WarehouseId: warehouseId,
                     FinancialYearId: financialYearId,
-                    ProductName: name,
+                    Name: name,
                     Sku: sku,
-                    Barcode: null,
+                    PrimaryBarcode: null,
                     ProductType: ProductType.Goods,
-                    UnitOfMeasureId: defaultUnit.Id,
-                    HsnCode: string.IsNullOrWhiteSpace(hsn) ? null : hsn,
-                    GstRate: 18m,
-                    CessRate: 0m,
+                    BaseUnitId: defaultUnit.Id,
+                    HsnSacCode: string.IsNullOrWhiteSpace(hsn) ? null : hsn,
+                    GstRatePercent: 18m,
+                    CessRatePercent: 0m,
                     PurchasePrice: purchRate,
-                    SellingPriceWholesale: purchRate,
-                    SellingPriceRetail: purchRate,
+                    WholesalePrice: purchRate,
+                    SellingPrice: purchRate,
                     Mrp: purchRate,
-                    IsBatchTracked: false,
+                    TrackBatches: false,
                     MinimumStockLevel: 5m,
-                    IsLedgerEntryAutoCreated: true,
-                    IsGstExempt: false,
-                    IsNilRated: false,
-                    OpeningStockQuantity: Math.Max(0m, openingQty),
-                    null,
-                    null,
-                    false
+                    OpeningStockQty: Math.Max(0m, openingQty),
+                    IsTaxInclusive: false,
+                    TrackStock: true,
+                    TrackExpiry: false
                 ), ct);
 
                 // Adding the new SKU lets a later item in the same file that maps to the same SKU

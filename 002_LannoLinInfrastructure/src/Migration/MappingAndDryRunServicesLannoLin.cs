@@ -4,7 +4,6 @@ using LannoLin.Application.Services;
 using LannoLin.Domain.Common;
 using LannoLin.Domain.Entities;
 using LannoLin.Domain.Enums;
-using LannoLin.Infrastructure.ImportExport;
 
 namespace LannoLin.Infrastructure.Migration;
 

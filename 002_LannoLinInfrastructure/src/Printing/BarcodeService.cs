@@ -1,6 +1,6 @@
 using ZXing;
 using ZXing.Common;
-using ZXing.Rendering.SvgRenderer;
+using ZXing.Rendering;
 
 namespace LannoLin.Infrastructure.Printing;
 

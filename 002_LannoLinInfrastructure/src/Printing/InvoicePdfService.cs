@@ -66,8 +66,8 @@ public sealed class InvoicePdfService : IInvoicePdfService
         public byte[]? Signature { get; init; }
 
         public InvoiceTemplateStyle Style => Tpl.Style;
-        public bool Minimal => Style == InvoiceTemplateStyle.Minimal;
-        public bool Compact => Style == InvoiceTemplateStyle.Compact;
+        public bool Minimal => Style == InvoiceTemplateStyle.MinimalMono;
+        public bool Compact => Style == InvoiceTemplateStyle.CompactRetail;
 
         /// <summary>
         /// The number format is culture-invariant, so separators do not depend on the machine
@@ -89,10 +89,10 @@ public sealed class InvoicePdfService : IInvoicePdfService
     {
         // Only the US sales-tax regime takes the US path. Every other regime gets the GST labels,
         // the dd-MMM-yyyy dates and the HSN option.
-        var isUs = business.TaxRegime == TaxRegime.UnitedStatesSalesTax;
+        var isUs = business.TaxRegime == TaxRegime.UsSalesTax;
         // A5 pages and the Compact style use a smaller base font and tighter margins.
         var smallPage = paperSize == InvoicePaperSize.A5
-                      || tpl.Style == InvoiceTemplateStyle.Compact;
+                      || tpl.Style == InvoiceTemplateStyle.CompactRetail;
 
         var c = new Ctx
         {
@@ -129,7 +129,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
         };
         // Margins are 18 for A5 or Compact, 34 for CenteredFormal and 28 otherwise. The small-page
         // check comes first, so Compact on any paper size gets 18.
-        var margin = smallPage ? 18f : c.Style == InvoiceTemplateStyle.CenteredFormal ? 34f : 28f;
+        var margin = smallPage ? 18f : c.Style == InvoiceTemplateStyle.ElegantBorder ? 34f : 28f;
 
         return Document.Create(container =>
         {
@@ -141,9 +141,9 @@ public sealed class InvoicePdfService : IInvoicePdfService
 
                 // Centered formal: accent border around the whole page. Sidebar: fixed-width
                 // accent strip down the side. Both are cheap, safe decorations.
-                if (c.Style == InvoiceTemplateStyle.CenteredFormal)
+                if (c.Style == InvoiceTemplateStyle.ElegantBorder)
                     page.Background().Padding(margin / 2).Border(1.5f).BorderColor(c.Accent);
-                else if (c.Style == InvoiceTemplateStyle.Sidebar)
+                else if (c.Style == InvoiceTemplateStyle.BoldStripe)
                     page.Background().Row(r =>
                     {
                         // The strip is 9 wide. The header, bill-to, items and totals all pad left
@@ -247,7 +247,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
         var nameSize = c.Compact ? 13f : 16f;
         switch (c.Style)
         {
-            case InvoiceTemplateStyle.BrandedBanner:
+            case InvoiceTemplateStyle.ModernTeal:
                 // Wide accent bar carrying the business on the left and the
                 // invoice meta on the right — white text throughout.
                 container.Column(col =>
@@ -273,7 +273,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
                 });
                 break;
 
-            case InvoiceTemplateStyle.CenteredFormal:
+            case InvoiceTemplateStyle.ElegantBorder:
                 // Logo/name/details centred, flanked by accent rules, title below.
                 container.Column(col =>
                 {
@@ -303,7 +303,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
                 });
                 break;
 
-            case InvoiceTemplateStyle.Sidebar:
+            case InvoiceTemplateStyle.BoldStripe:
                 // Title + meta run down the accent strip beside the business block;
                 // a solid rule separates it from the items table.
                 container.PaddingLeft(8).Column(col =>
@@ -370,9 +370,9 @@ public sealed class InvoicePdfService : IInvoicePdfService
         // Centered formal style wraps bill-to and document details in one bordered panel,
         // giving the customer block a visual anchor under the header; Sidebar indents it
         // clear of the accent strip.
-        var panel = c.Style == InvoiceTemplateStyle.CenteredFormal
+        var panel = c.Style == InvoiceTemplateStyle.ElegantBorder
             ? container.Border(0.6f).BorderColor(c.Accent).Padding(8)
-            : c.Style == InvoiceTemplateStyle.Sidebar ? container.PaddingLeft(8) : container;
+            : c.Style == InvoiceTemplateStyle.BoldStripe ? container.PaddingLeft(8) : container;
         panel.Row(row =>
         {
             row.RelativeItem().Column(col =>
@@ -414,7 +414,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
 
     private static void Items(IContainer container, Ctx c)
     {
-        (c.Style == InvoiceTemplateStyle.Sidebar ? container.PaddingLeft(8) : container).Table(table =>
+        (c.Style == InvoiceTemplateStyle.BoldStripe ? container.PaddingLeft(8) : container).Table(table =>
         {
             // The column definitions must match, in number and order, the header cells and the
             // body cells added per item. Every optional column here (HSN, Disc) is guarded by the
@@ -437,12 +437,12 @@ public sealed class InvoicePdfService : IInvoicePdfService
 
             // Header cells get the accent fill only when the style calls for a
             // solid table head; otherwise a plain or light-grey head with accent text.
-            bool solidHead = c.Style is InvoiceTemplateStyle.Classic
-                or InvoiceTemplateStyle.BrandedBanner
-                or InvoiceTemplateStyle.Compact
-                or InvoiceTemplateStyle.Sidebar;
+            bool solidHead = c.Style is InvoiceTemplateStyle.ClassicBlue
+                or InvoiceTemplateStyle.ModernTeal
+                or InvoiceTemplateStyle.CompactRetail
+                or InvoiceTemplateStyle.BoldStripe;
             string headBg = solidHead ? c.Accent
-                : c.Style == InvoiceTemplateStyle.CenteredFormal
+                : c.Style == InvoiceTemplateStyle.ElegantBorder
                     ? Colors.Grey.Lighten4 : Colors.White;
             string headFg = solidHead ? Colors.White
                 : c.Minimal ? Colors.Black : c.Accent;
@@ -507,7 +507,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
     private static void TotalsAndNotes(IContainer container, Ctx c)
     {
         var inv = c.Invoice;
-        (c.Style == InvoiceTemplateStyle.Sidebar ? container.PaddingLeft(8) : container).Row(row =>
+        (c.Style == InvoiceTemplateStyle.BoldStripe ? container.PaddingLeft(8) : container).Row(row =>
         {
             row.RelativeItem().PaddingRight(14).Column(left =>
             {
@@ -576,8 +576,8 @@ public sealed class InvoicePdfService : IInvoicePdfService
 
                 // BrandedBanner and Sidebar fill the grand-total bar with the accent colour. The
                 // other styles use a top rule instead.
-                var filled = c.Style is InvoiceTemplateStyle.BrandedBanner
-                    or InvoiceTemplateStyle.Sidebar;
+                var filled = c.Style is InvoiceTemplateStyle.ModernTeal
+                    or InvoiceTemplateStyle.BoldStripe;
                 t.Item()
                     .PaddingTop(4)
                     .Element(e => filled
@@ -660,7 +660,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
     {
         // Minimal always uses its fixed near-black accent. Any AccentHex set in the template is
         // ignored for this style.
-        if (tpl.Style == InvoiceTemplateStyle.Minimal) return "#111827";
+        if (tpl.Style == InvoiceTemplateStyle.MinimalMono) return "#111827";
         // An override is used only if it is exactly "#" followed by six hex digits. Values such as
         // "#FFF" or "FF0000" fall back to the style preset.
         return !string.IsNullOrWhiteSpace(tpl.AccentHex)

@@ -18,7 +18,7 @@ public static class InvoicePreview
     public static SalesInvoice SampleInvoice(Business business)
     {
         // US business: sales tax. Otherwise GST (India): intra-state CGST + SGST.
-        var isUsPreview = business.TaxRegime == TaxRegime.UnitedStates;
+        var isUsPreview = business.TaxRegime == TaxRegime.UsSalesTax;
         // Non-GST-registered Indian businesses preview as TaxInvoice; US businesses always preview
         // as GstBill so the tax columns render.
         var invoice = new SalesInvoice
@@ -26,7 +26,7 @@ public static class InvoicePreview
             InvoiceNumber = (string.IsNullOrWhiteSpace(business.InvoicePrefix) ? "INV" : business.InvoicePrefix) + "-00001",
             InvoiceDate = DateOnly.FromDateTime(DateTime.Today),
             DocumentType = business.IsGstRegistered || isUsPreview
-                ? SalesDocumentType.GstBill
+                ? SalesDocumentType.TaxInvoice
                 : SalesDocumentType.TaxInvoice,
             Customer = new Customer
             {
@@ -94,7 +94,7 @@ public static class InvoicePreview
     public static byte[] RenderFirstPagePng(Business business, InvoiceTemplateSettings tpl, InvoicePaperSize paper,
         SalesInvoice? invoice = null, int dpi = 90) =>
         InvoicePdfService.BuildDocument(business, invoice ?? SampleInvoice(business),
-                paper is InvoicePaperSize.T80 or InvoicePaperSize.T58 ? InvoicePaperSize.A5Portrait : paper, tpl)
+                paper is InvoicePaperSize.Thermal80mm or InvoicePaperSize.Thermal58mm ? InvoicePaperSize.A5 : paper, tpl)
             .GenerateImages(new ImageGenerationSettings { RasterDpi = dpi, ImageFormat = ImageFormat.Png })
             .First();
 }

@@ -17,7 +17,7 @@ public sealed class ThermalReceiptService : IThermalReceiptService
         // Every layout helper clips or pads to this count, so it must match the printer's font
         // columns.
         var maxChars = (int)paperWidth;
-        var isUsReceipt = business.TaxRegime == TaxRegime.UnitedStates;
+        var isUsReceipt = business.TaxRegime == TaxRegime.UsSalesTax;
         var currencySymbol = isUsReceipt ? "$" : "Rs.";
         var sb = new StringBuilder();
         var divider = new string('-', maxChars);

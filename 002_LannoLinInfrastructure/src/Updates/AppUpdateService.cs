@@ -156,7 +156,7 @@ public sealed class AppUpdateService : IAppUpdateService
                                                 .Select(b => b.TaxRegime).FirstOrDefaultAsync(ct);
         // Only the oldest business decides the country. With no business, regime is null and the
         // result is "IN".
-        return regime == TaxRegime.CAStateTax ? "US" : "IN";
+        return regime == TaxRegime.UsSalesTax ? "US" : "IN";
     }
 
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default)

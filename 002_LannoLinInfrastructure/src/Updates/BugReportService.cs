@@ -108,7 +108,7 @@ public sealed class BugReportService : IBugReportService
             ["clientReportId"] = Guid.NewGuid().ToString("N"),
             ["appVersion"] = _opt.AppVersion,
             ["osVersion"] = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
-            ["country"] = regime == LannoLin.Domain.Enums.TaxRegime.CanadaGstHst ? "US" : "IN",
+            ["country"] = regime == LannoLin.Domain.Enums.TaxRegime.UsSalesTax ? "US" : "IN",
             ["deviceFingerprint"] = _license.GetDeviceFingerprint(),
             ["machineName"] = Environment.MachineName,
             ["licenseKey"] = license, // the masked form we store locally, never the real key

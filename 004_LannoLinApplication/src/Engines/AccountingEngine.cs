@@ -3,7 +3,6 @@ using LannoLin.Application.Interfaces;
 using LannoLin.Domain.Common;
 using LannoLin.Domain.Entities;
 using LannoLin.Domain.Enums;
-using LannoLin.Domain.Interfaces;
 
 namespace LannoLin.Application.Engines;
 
@@ -60,7 +59,7 @@ public sealed class AccountingEngine : IAccountingEngine
 
         // A missing business yields the default enum value, so only a business explicitly marked
         // Us gets the US chart.
-        if (regime == TaxRegime.Us)
+        if (regime == TaxRegime.UsSalesTax)
         {
             var gstCodes = new HashSet<string> { "1310", "1320", "1330", "1340", "2110", "2120", "2130", "2140" };
             var usNames = new Dictionary<string, string>
@@ -343,14 +342,14 @@ public sealed class AccountingEngine : IAccountingEngine
         // The exact decimal comparison uses equity including current net income.
         var isBalanced = assets == liabilities + equity;
 
-        // TotalEquity holds equity accounts only; CurrentNetIncome is reported separately and must
+        // TotalEquity holds equity accounts only; CurrentPeriodNetProfit is reported separately and must
         // be added to match the IsBalanced check.
         return new BalanceSheetReport(
             AsOfDate: asOfDate,
             TotalAssets: assets,
             TotalLiabilities: liabilities,
             TotalEquity: baseEquity,
-            CurrentNetIncome: currentNetIncome,
+            CurrentPeriodNetProfit: currentNetIncome,
             IsBalanced: isBalanced);
     }
 

@@ -55,7 +55,7 @@ public sealed class BatchAllocationEngine : IBatchAllocationEngine
             pinned.AvailableQuantity -= requiredBaseQuantity;
             // Exact decimal comparison. A batch that reaches zero is marked Consumed, which keeps
             // it out of later FEFO queries.
-            if (pinned.AvailableQuantity == 0) pinned.Status = BatchStatus.Consumed;
+            if (pinned.AvailableQuantity == 0) pinned.Status = BatchStatus.Exhausted;
             pinned.UpdatedAtUtc = DateTime.UtcNow;
 
             return new[] { new BatchAllocationResult(pinned, requiredBaseQuantity, true, overrideReason) };
@@ -92,7 +92,7 @@ public sealed class BatchAllocationEngine : IBatchAllocationEngine
             // the first gives 4 and the second gives 6.
             var pick = Math.Min(batch.AvailableQuantity, remaining);
             batch.AvailableQuantity -= pick;
-            if (batch.AvailableQuantity == 0) batch.Status = BatchStatus.Consumed;
+            if (batch.AvailableQuantity == 0) batch.Status = BatchStatus.Exhausted;
             batch.UpdatedAtUtc = DateTime.UtcNow;
 
             results.Add(new BatchAllocationResult(batch, pick, false, null));

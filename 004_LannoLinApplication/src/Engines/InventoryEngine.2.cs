@@ -29,25 +29,3 @@ public interface IInventoryEngine
     /// </summary>
     Task<StockBalance?> GetStockBalanceAsync(Guid warehouseId, Guid productId, CancellationToken ct = default);
 }
-
-/// <summary>
-/// QuantityInBaseUnits is signed, matching the signed ledger row; PurchasePriceSnapshot fixes the
-/// cost at movement time.
-/// </summary>
-public record StockMovementRequest(
-    Guid BusinessId,
-    Guid BranchId,
-    Guid WarehouseId,
-    Guid FinancialYearId,
-    Guid ProductId,
-    StockMovementType MovementType,
-    decimal QuantityInBaseUnits,
-    decimal PurchasePriceSnapshot,
-    StockReferenceType ReferenceType,
-    Guid? ReferenceId,
-    string? ReferenceNumber,
-    Guid? StockBatchId,
-    string? BatchNumber,
-    string? Notes,
-    Guid? UserId
-);

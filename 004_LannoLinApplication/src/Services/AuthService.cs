@@ -22,7 +22,7 @@ public sealed class AuthService : IAuthService
         _db = db;
     }
 
-    public (string Hash, string Salt) HashPassword(string password)
+    public (string hash, string salt) HashPassword(string password)
     {
         // Whitespace-only passwords are rejected here.
         if (string.IsNullOrWhiteSpace(password))
@@ -62,7 +62,7 @@ public sealed class AuthService : IAuthService
         return CryptographicOperations.FixedTimeEquals(computedHash, hashBytes);
     }
 
-    public async Task<User> AuthenticateAsync(
+    public async Task<User?> AuthenticateAsync(
         Guid businessId,
         string username,
         string password,

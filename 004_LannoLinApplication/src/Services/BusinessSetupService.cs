@@ -140,12 +140,12 @@ public sealed class BusinessSetupService : IBusinessSetupService
             // special rates are zero. The name is District plus state code, trimmed, so an empty
             // district leaves just the code.
             var locRates = request.UsTaxLocation
-                ?? new UsTaxLocationInput((request.District + " " + usH.Value.StateCode).Trim(), null, request.District, usH.Value.DefaultRatePercent, 0m, 0m, 0m);
+                ?? new UsTaxLocationInput((request.District + " " + usH.Value.Code).Trim(), null, request.District, usH.Value.DefaultRatePercent, 0m, 0m, 0m);
             _db.SalesTaxJurisdictions.Add(new SalesTaxJurisdiction
             {
                 BusinessId = business.Id,
-                Name = string.IsNullOrWhiteSpace(locRates.Name) ? usH.Value.StateName : locRates.Name!.Trim(),
-                StateCode = usH.Value.StateCode,
+                Name = string.IsNullOrWhiteSpace(locRates.Name) ? usH.Value.Name : locRates.Name!.Trim(),
+                StateCode = usH.Value.Code,
                 County = string.IsNullOrWhiteSpace(locRates.County) ? null : locRates.County!.Trim(),
                 City = string.IsNullOrWhiteSpace(locRates.City) ? null : locRates.City!.Trim(),
                 ZipCode = request.PinCode.Trim(),
@@ -212,7 +212,7 @@ public sealed class BusinessSetupService : IBusinessSetupService
         _db.Users.Add(new User
         {
             BusinessId = business.Id,
-            Username = string.IsNullOrWhiteSpace(request.AdminUsername) ? "admin" : request.AdminUsername.Trim(),
+            Username = string.IsNullOrWhiteSpace(request.AdminUsername) ? "admin" : request.AdminUsername.Trim().ToLowerInvariant(),
             FullName = request.OwnerName.Trim(),
             Email = request.Email.Trim(),
             Mobile = request.Mobile.Trim(),
@@ -229,7 +229,7 @@ public sealed class BusinessSetupService : IBusinessSetupService
             _db.LicenseStates.Add(new LicenseState
             {
                 PlanName = "LannoLin Trial (30 Days)",
-                Status = LicenseStatus.GracePeriod,
+                Status = LicenseStatus.Trial,
                 IssuedAtUtc = DateTime.UtcNow,
                 ExpiresAtUtc = DateTime.UtcNow.AddDays(30),
                 LastVerifiedUtc = DateTime.UtcNow,
@@ -256,6 +256,9 @@ public sealed class BusinessSetupService : IBusinessSetupService
         // The audit entry is saved separately, after the accounts exist, and is committed together
         // with everything else.
         await _db.SaveChangesAsync(ct);
+        // The owner's role is linked to every permission in the same run, so the first sign-in
+        // already sees the menu.
+        await new AuthorizationService(_db, _auth).SeedPermissionsAsync(ct);
         await tx.CommitAsync(ct);
 
         return new ActiveBusinessContext(business, branch, warehouse, financialYear);

@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using LannoLin.Application.Common;
 using LannoLin.Application.Interfaces;
 using LannoLin.Domain.Entities;
+using LannoLin.Domain.Enums;
 
 namespace LannoLin.Application.Services;
 
@@ -34,8 +35,8 @@ public sealed class ExportService : IExportService
         // are exported; other document types and statuses are left out. Ordering by date keeps the
         // b2b invoice list chronological.
         var sales = await _db.SalesInvoices.Include(s => s.Customer).Include(s => s.Items)
-            .Where(s => s.BusinessId == businessId && s.Status == DocumentStatus.Posted &&
-                        s.DocumentType == SalesDocumentType.Invoice &&
+            .Where(s => s.BusinessId == businessId && s.Status == DocumentStatus.Finalized &&
+                        s.DocumentType == SalesDocumentType.TaxInvoice &&
                         s.InvoiceDate >= fromDate && s.InvoiceDate <= toDate)
             .OrderBy(s => s.InvoiceDate)
             .ToListAsync(ct);

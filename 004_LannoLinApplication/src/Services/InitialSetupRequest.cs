@@ -30,7 +30,7 @@ public sealed record InitialSetupRequest(
     string InvoicePrefix,
     string AdminUsername,
     string AdminPassword,
-    TaxRegime TaxRegime = TaxRegime.IndianGst,
+    TaxRegime TaxRegime = TaxRegime.IndiaGst,
     string? TaxRegistrationNumber = null,
     UsTaxLocationInput? UsTaxLocation = null)
 {

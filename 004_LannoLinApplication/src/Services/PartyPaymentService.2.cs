@@ -27,7 +27,7 @@ public sealed class PartyPaymentService : IPartyPaymentService
     {
         if (r.Amount <= 0)
             throw new DomainException("PAY_INVALID_AMOUNT", "Amount must be greater than zero.");
-        if (r.Mode == PaymentMode.PayLater)
+        if (r.Mode == PaymentMode.Credit)
             throw new DomainException("PAY_INVALID_MODE", "Choose how the money was paid (cash, bank, UPI, card or cheque).");
     }
 
@@ -66,8 +66,8 @@ public sealed class PartyPaymentService : IPartyPaymentService
         // take an allocation.
         var invoices = await _db.SalesInvoices
             .Where(s => s.BusinessId == r.BusinessId && s.CustomerId == customer.Id
-                        && s.Status == InvoiceStatus.Posted
-                        && s.DocumentType != DocumentType.Quotation
+                        && s.Status == DocumentStatus.Finalized
+                        && s.DocumentType != SalesDocumentType.Quotation
                         && s.BalanceAmount > 0)
             .OrderBy(s => s.InvoiceDate).ThenBy(s => s.CreatedAtUtc)
             .ToListAsync(ct);
@@ -105,7 +105,7 @@ public sealed class PartyPaymentService : IPartyPaymentService
                     "Customer", customer.Id, narration)
             },
             ReferenceType: CustomerReceiptRef, ReferenceId: customer.Id,
-            Reference: r.Reference?.Trim(), UserId: r.UserId), ct);
+            ReferenceNumber: r.Reference?.Trim(), CreatedByUserId: r.UserId), ct);
 
         // The details list each invoice with its allocated share, joined by commas; the list is
         // empty when no invoice was open.
@@ -144,8 +144,8 @@ public sealed class PartyPaymentService : IPartyPaymentService
         // and ordering by purchase date.
         var invoices = await _db.PurchaseInvoices
             .Where(p => p.BusinessId == r.BusinessId && p.SupplierId == supplier.Id
-                        && p.Status == InvoiceStatus.Posted
-                        && p.DocumentType != DocumentType.PurchaseOrder
+                        && p.Status == DocumentStatus.Finalized
+                        && p.DocumentType != PurchaseDocumentType.PurchaseOrder
                         && p.BalanceAmount > 0)
             .OrderBy(p => p.PurchaseDate).ThenBy(p => p.CreatedAtUtc)
             .ToListAsync(ct);
@@ -179,7 +179,7 @@ public sealed class PartyPaymentService : IPartyPaymentService
                 new JournalLineRequest(CashOrBank(r.Mode), 0, r.Amount, null, null, narration)
             },
             ReferenceType: SupplierPaymentRef, ReferenceId: supplier.Id,
-            Reference: r.Reference?.Trim(), UserId: r.UserId), ct);
+            ReferenceNumber: r.Reference?.Trim(), CreatedByUserId: r.UserId), ct);
 
         _db.AuditLogs.Add(new AuditLog
         {

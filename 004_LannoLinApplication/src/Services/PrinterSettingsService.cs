@@ -37,11 +37,11 @@ public sealed class PrinterSettingsService : IPrinterSettingsService
                 && (s.Key == PaperKey || s.Key == PrinterKey || s.Key == AutoPrintKey))
             .ToDictionaryAsync(s => s.Key, s => s.Value, ct);
 
-        var paper = BillingPaperSize.A4;
+        var paper = InvoicePaperSize.A4;
         // Enum.TryParse also accepts numeric strings such as "42". IsDefined rejects numbers with
         // no matching member, so only a real paper size replaces the A4 default.
         if (map.TryGetValue(PaperKey, out var paperRaw)
-            && Enum.TryParse<BillingPaperSize>(paperRaw, out var parsedPaper)
+            && Enum.TryParse<InvoicePaperSize>(paperRaw, out var parsedPaper)
             && Enum.IsDefined(parsedPaper))
         {
             paper = parsedPaper;
@@ -84,7 +84,7 @@ public sealed class PrinterSettingsService : IPrinterSettingsService
         string? Path(string k) => map.TryGetValue(k, out var v) && !string.IsNullOrWhiteSpace(v) ? v : null;
 
         var style = Enum.TryParse<InvoiceTemplateStyle>(Get(TemplateStyleKey, ""), out var st) && Enum.IsDefined(st)
-            ? st : InvoiceTemplateStyle.Classic;
+            ? st : InvoiceTemplateStyle.ClassicBlue;
         var accent = Get(TemplateAccentKey, "");
         // A stored accent is not checked for format here. Only a blank value falls back to the
         // style's default.

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using LannoLin.Application.DTOs;
 using LannoLin.Application.Engines;
 using LannoLin.Application.Interfaces;
 using LannoLin.Domain.Common;
@@ -105,13 +104,13 @@ public sealed class ProductService : IProductService
                     WarehouseId: request.WarehouseId,
                     ProductId: product.Id,
                     BatchId: batchId,
-                    MovementType: StockMovementType.OpeningStock,
-                    Quantity: request.OpeningStockQty,
+                    MovementType: StockMovementType.Opening,
+                    QuantityInBaseUnits: request.OpeningStockQty,
                     UnitCost: request.PurchasePrice,
                     ReferenceType: "OpeningStock",
                     ReferenceId: product.Id,
                     ReferenceNumber: product.Sku,
-                    Reason: "Initial opening stock"
+                    Notes: "Initial opening stock"
                 ), ct);
 
                 if (movement.TotalCost > 0m)
@@ -121,7 +120,7 @@ public sealed class ProductService : IProductService
                         BusinessId: request.BusinessId,
                         BranchId: request.BranchId,
                         FinancialYearId: request.FinancialYearId,
-                        Date: DateOnly.FromDateTime(DateTime.Today),
+                        EntryDate: DateOnly.FromDateTime(DateTime.Today),
                         VoucherType: VoucherType.OpeningBalance,
                         Narration: $"Opening stock for {product.Name} ({product.Sku})",
                         Lines: new List<JournalLineRequest>
@@ -271,12 +270,13 @@ public sealed class ProductService : IProductService
                 ProductId: productId,
                 BatchId: null,
                 MovementType: reasonType,
-                Quantity: deltaQuantityInBaseUnits,
+                QuantityInBaseUnits: deltaQuantityInBaseUnits,
                 UnitCost: currentCost,
                 ReferenceType: "StockAdjustment",
                 ReferenceId: productId,
-                Reason: notes,
-                CreatedByUserId: userId
+                ReferenceNumber: string.Empty,
+                Notes: notes,
+                UserId: userId
             ), ct);
 
             if (movement.TotalCost > 0m)
@@ -299,13 +299,13 @@ public sealed class ProductService : IProductService
                     BusinessId: businessId,
                     BranchId: branchId,
                     FinancialYearId: financialYearId,
-                    Date: DateOnly.FromDateTime(DateTime.Today),
+                    EntryDate: DateOnly.FromDateTime(DateTime.Today),
                     VoucherType: VoucherType.StockAdjustment,
                     Narration: $"Stock adjustment ({reasonType}): {notes}",
                     Lines: journalLines,
                     ReferenceType: "StockAdjustment",
                     ReferenceId: movement.Id,
-                    ActorUserId: userId
+                    CreatedByUserId: userId
                 ), ct);
             }
 

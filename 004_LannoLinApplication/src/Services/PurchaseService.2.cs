@@ -74,7 +74,7 @@ public sealed class PurchaseService : IPurchaseService
                 WarehouseId = request.WarehouseId,
                 FinancialYearId = request.FinancialYearId,
                 SupplierId = request.SupplierId,
-                DocumentType = PurchaseDocumentType.TaxInvoice,
+                DocumentType = PurchaseDocumentType.PurchaseInvoice,
                 Status = DocumentStatus.Finalized,
                 PurchaseNumber = purchaseNumber,
                 SupplierInvoiceNumber = request.SupplierInvoiceNumber.Trim(),
@@ -108,10 +108,10 @@ public sealed class PurchaseService : IPurchaseService
                     DiscountPercent: line.DiscountPercent,
                     GstRatePercent: product.GstRatePercent,
                     CessRatePercent: product.CessRatePercent,
-                    PriceIsTaxInclusive: false,
-                    BusinessGstRegistered: business.IsGstRegistered,
+                    IsTaxInclusive: false,
+                    IsGstApplicable: business.IsGstRegistered,
                     IsInterState: isInterState,
-                    CurrencyPrecision: business.CurrencyPrecision));
+                    Precision: business.CurrencyPrecision));
 
                 subTotal += gstResult.GrossAmount;
                 discountTotal += gstResult.DiscountAmount;
@@ -163,7 +163,7 @@ public sealed class PurchaseService : IPurchaseService
                                 QuantityReceived = totalIncomingBase,
                                 FreeQuantity = freeBaseQty,
                                 AvailableQuantity = totalIncomingBase,
-                                Status = BatchStatus.Available
+                                Status = BatchStatus.Active
                             };
                             _db.StockBatches.Add(batch);
                             // The new batch is saved at once so that a later line in the same
@@ -182,7 +182,7 @@ public sealed class PurchaseService : IPurchaseService
                             // An existing batch takes the latest purchase's unit cost outright;
                             // earlier stock in the batch is not averaged with it.
                             batch.PurchaseCost = effectiveBaseUnitCost;
-                            batch.Status = BatchStatus.Available;
+                            batch.Status = BatchStatus.Active;
                             batch.UpdatedAtUtc = DateTime.UtcNow;
                         }
 
@@ -194,14 +194,14 @@ public sealed class PurchaseService : IPurchaseService
                         BranchId: request.BranchId,
                         WarehouseId: request.WarehouseId,
                         ProductId: product.Id,
-                        StockBatchId: batchId,
-                        MovementType: StockMovementType.PurchaseIn,
-                        BaseQuantity: totalIncomingBase,
+                        BatchId: batchId,
+                        MovementType: StockMovementType.Purchase,
+                        QuantityInBaseUnits: totalIncomingBase,
                         UnitCost: effectiveBaseUnitCost,
                         ReferenceType: nameof(PurchaseInvoice),
                         ReferenceId: invoice.Id,
                         ReferenceNumber: purchaseNumber,
-                        Reason: $"Purchase from {supplier.Name}",
+                        Notes: $"Purchase from {supplier.Name}",
                         UserId: request.UserId,
                         AllowNegativeStock: false), ct);
                 }
@@ -246,9 +246,8 @@ public sealed class PurchaseService : IPurchaseService
             decimal roundOff = 0m;
             decimal grandTotal = invoiceGrossTotal;
 
-            // Round-off applies only when a tax regime is set. Otherwise the grand total keeps
-            // full decimal precision.
-            if (business.TaxRegime != TaxRegime.None)
+            // Round-off applies only to GST invoices; a US invoice keeps full decimal precision.
+            if (business.TaxRegime == TaxRegime.IndiaGst)
             {
                 roundOff = _gst.CalculateRoundOff(invoiceGrossTotal, out grandTotal);
             }

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using LannoLin.Domain.Common;
 using LannoLin.Domain.Entities;
 using LannoLin.Domain.Enums;
-using LannoLin.Domain.Exceptions;
 
 namespace LannoLin.Application.Services;
 

@@ -25,14 +25,14 @@ public sealed class ReportingService : IReportingService
         // The nullable cast makes SumAsync return null on no matching rows, which is then turned
         // into zero.
         decimal salesToday = await _db.SalesInvoices
-            .Where(s => s.BusinessId == businessId && s.Status == SalesInvoiceStatus.Posted && s.InvoiceDate == today)
+            .Where(s => s.BusinessId == businessId && s.Status == DocumentStatus.Finalized && s.InvoiceDate == today)
             .SumAsync(s => (decimal?)s.GrandTotal, ct) ?? 0m;
         decimal salesMonth = await _db.SalesInvoices
-            .Where(s => s.BusinessId == businessId && s.Status == SalesInvoiceStatus.Posted
+            .Where(s => s.BusinessId == businessId && s.Status == DocumentStatus.Finalized
                         && s.InvoiceDate >= monthStart && s.InvoiceDate <= today)
             .SumAsync(s => (decimal?)s.GrandTotal, ct) ?? 0m;
         decimal purchasesMonth = await _db.PurchaseInvoices
-            .Where(p => p.BusinessId == businessId && p.Status == PurchaseInvoiceStatus.Posted
+            .Where(p => p.BusinessId == businessId && p.Status == DocumentStatus.Finalized
                         && p.PurchaseDate >= monthStart && p.PurchaseDate <= today)
             .SumAsync(p => (decimal?)p.GrandTotal, ct) ?? 0m;
 
@@ -63,7 +63,7 @@ public sealed class ReportingService : IReportingService
         // This count covers all warehouses of the business, unlike the stock value and low-stock
         // figures above.
         int nearExpiry = await _db.StockBatches.CountAsync(
-            b => b.BusinessId == businessId && b.Status == StockBatchStatus.Active
+            b => b.BusinessId == businessId && b.Status == BatchStatus.Active
                  && b.AvailableQuantity > 0
                  && b.ExpiryDate != null
                  && b.ExpiryDate <= expiryCutoff, ct);
@@ -77,13 +77,13 @@ public sealed class ReportingService : IReportingService
     {
         var sales = await _db.SalesInvoices
             .Where(s => s.BusinessId == businessId
-                        && s.Status == SalesInvoiceStatus.Posted
+                        && s.Status == DocumentStatus.Finalized
                         && s.InvoiceDate >= fromDate
                         && s.InvoiceDate <= toDate)
             .ToListAsync(ct);
         var purchases = await _db.PurchaseInvoices
             .Where(p => p.BusinessId == businessId
-                        && p.Status == PurchaseInvoiceStatus.Posted
+                        && p.Status == DocumentStatus.Finalized
                         && p.PurchaseDate >= fromDate
                         && p.PurchaseDate <= toDate)
             .ToListAsync(ct);
@@ -116,7 +116,7 @@ public sealed class ReportingService : IReportingService
     {
         var sales = await _db.SalesInvoices
             .Where(s => s.BusinessId == businessId
-                        && s.Status == SalesInvoiceStatus.Posted
+                        && s.Status == DocumentStatus.Finalized
                         && s.InvoiceDate >= fromDate
                         && s.InvoiceDate <= toDate)
             .ToListAsync(ct);
@@ -160,7 +160,7 @@ public sealed class ReportingService : IReportingService
         var items = await _db.SalesItems
             .Include(i => i.SalesInvoice)
             .Where(i => i.SalesInvoice.BusinessId == businessId
-                        && i.SalesInvoice.Status == SalesInvoiceStatus.Posted
+                        && i.SalesInvoice.Status == DocumentStatus.Finalized
                         && i.SalesInvoice.InvoiceDate >= fromDate
                         && i.SalesInvoice.InvoiceDate <= toDate)
             .ToListAsync(ct);
@@ -185,7 +185,7 @@ public sealed class ReportingService : IReportingService
     public async Task<CashFlowSummary> GetCashFlowSummaryAsync(Guid businessId, DateOnly fromDate, DateOnly toDate,
         CancellationToken ct = default)
     {
-        var cashAccounts = new[] { "CASH", "BANK" };
+        var cashAccounts = new[] { Common.AccountCodes.CashInHand, Common.AccountCodes.BankAccount };
         // One query loads every cash and bank line up to the end date, from the start of the
         // books, so the opening balance can be computed in memory from the same set.
         var lines = await _db.JournalEntryLines
@@ -207,8 +207,8 @@ public sealed class ReportingService : IReportingService
         // Closing equals opening plus inflows minus outflows, and the net change passed below
         // equals inflows minus outflows.
         var closingCash = Balance(lines.Where(l => l.JournalEntry.EntryDate <= toDate));
-        return new CashFlowSummary(openingCash, periodInflows, periodOutflows, closingCash,
-            closingCash - openingCash);
+        return new CashFlowSummary(fromDate, toDate, periodInflows, periodOutflows,
+            closingCash - openingCash, closingCash);
     }
 
     public async Task<IReadOnlyList<PartyAgeingRow>> GetReceivableAgeingAsync(Guid businessId, DateOnly asOfDate,
@@ -219,7 +219,7 @@ public sealed class ReportingService : IReportingService
         var invoices = await _db.SalesInvoices
             .Include(s => s.Customer)
             .Where(s => s.BusinessId == businessId
-                        && s.Status == SalesInvoiceStatus.Posted
+                        && s.Status == DocumentStatus.Finalized
                         && s.BalanceAmount > 0)
             .ToListAsync(ct);
 
@@ -261,7 +261,7 @@ public sealed class ReportingService : IReportingService
         var sold = await _db.SalesItems
             .Include(i => i.SalesInvoice)
             .Where(i => i.SalesInvoice.BusinessId == businessId
-                        && i.SalesInvoice.Status == SalesInvoiceStatus.Posted
+                        && i.SalesInvoice.Status == DocumentStatus.Finalized
                         && i.SalesInvoice.InvoiceDate >= fromDate
                         && i.SalesInvoice.InvoiceDate <= toDate)
             .GroupBy(i => i.ProductId)

@@ -38,7 +38,7 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
         if (original.Status != DocumentStatus.Finalized) throw new DomainException("RET_INVALID_STATUS", "Only finalized invoices can be returned.");
 
         var business = await _db.Businesses.FirstAsync(b => b.Id == original.BusinessId, ct);
-        var isSalesTax = business.TaxRegime == TaxRegime.SalesTax;
+        var isSalesTax = business.TaxRegime == TaxRegime.UsSalesTax;
 
         // Stock, balances, counters, the credit note and the journal must be committed together;
         // any exception before CommitAsync leaves the transaction uncommitted when it is disposed.
@@ -99,7 +99,7 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
                     ret.ReturnQuantity, origItem.UnitPrice, origItem.DiscountPercent,
                     origItem.GstRatePercent, origItem.CessRatePercent,
                     origItem.IsTaxInclusive,
-                    !isSalesTax && business.IsGstRegistered && original.DocumentType != SalesDocumentType.RetailSale,
+                    !isSalesTax && business.IsGstRegistered && original.DocumentType != SalesDocumentType.BillOfSupply,
                     original.IsInterState, business.CurrencyPrecision));
 
                 decimal salesTaxAmount = 0;
@@ -151,12 +151,12 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
                     await _inventory.RecordMovementAsync(new StockMovementRequest(
                         original.BusinessId, original.BranchId, original.WarehouseId,
                         product.Id, origItem.StockBatchId,
-                        StockMovementType.CreditNoteReturn,
+                        StockMovementType.SalesReturn,
                         baseQty,
                         baseQty > 0 ? Math.Round(cogs / baseQty, 4, MidpointRounding.AwayFromZero) : product.PurchasePrice,
                         ReferenceType: "CreditNote", ReferenceId: creditNote.Id,
-                        DocumentNumber: cnNumber, Remarks: "Return against " + original.InvoiceNumber,
-                        UserId: userId, RequireExistingStock: false), ct);
+                        ReferenceNumber: cnNumber, Notes: "Return against " + original.InvoiceNumber,
+                        UserId: userId, AllowNegativeStock: true), ct);
                 }
 
                 creditNote.Items.Add(new SalesItem
@@ -270,8 +270,8 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
                 Lines: lines,
                 ReferenceType: "SalesInvoice",
                 ReferenceId: creditNote.Id,
-                DocumentNumber: cnNumber,
-                UserId: userId), ct);
+                ReferenceNumber: cnNumber,
+                CreatedByUserId: userId), ct);
 
             // The journal id is set before SaveChangesAsync so it is stored with the credit note
             // in the same save.
@@ -380,7 +380,7 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
                             batch.AvailableQuantity -= baseQty;
                             // A batch reduced to exactly zero is marked depleted so it is no
                             // longer picked for sale.
-                            if (batch.AvailableQuantity == 0) batch.Status = BatchStatus.Depleted;
+                            if (batch.AvailableQuantity == 0) batch.Status = BatchStatus.Exhausted;
                             batch.UpdatedAtUtc = DateTime.UtcNow;
                         }
                     }
@@ -388,11 +388,11 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
                     await _inventory.RecordMovementAsync(new StockMovementRequest(
                         original.BusinessId, original.BranchId, original.WarehouseId,
                         product.Id, origItem.StockBatchId,
-                        StockMovementType.DebitNoteReturn,
+                        StockMovementType.PurchaseReturn,
                         -baseQty, origItem.PurchaseRate,
                         ReferenceType: "DebitNote", ReferenceId: debitNote.Id,
-                        DocumentNumber: dnNumber, Remarks: "Return against " + original.PurchaseNumber,
-                        UserId: userId, RequireExistingStock: false), ct);
+                        ReferenceNumber: dnNumber, Notes: "Return against " + original.PurchaseNumber,
+                        UserId: userId, AllowNegativeStock: true), ct);
                 }
 
                 debitNote.Items.Add(new PurchaseItem
@@ -417,7 +417,7 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
             decimal roundOff = 0, grandTotal = pretaxTotal;
             // The debit note never carries sales tax, and round-off is skipped under the sales-tax
             // regime just as for credit notes.
-            if (business.TaxRegime != TaxRegime.SalesTax)
+            if (business.TaxRegime != TaxRegime.UsSalesTax)
             {
                 roundOff = _gst.CalculateRoundOff(pretaxTotal, out grandTotal);
             }
@@ -464,8 +464,8 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
                 Lines: lines,
                 ReferenceType: "PurchaseInvoice",
                 ReferenceId: debitNote.Id,
-                DocumentNumber: dnNumber,
-                UserId: userId), ct);
+                ReferenceNumber: dnNumber,
+                CreatedByUserId: userId), ct);
 
             debitNote.JournalEntryId = journal.Id;
 
@@ -497,11 +497,11 @@ public sealed class ReturnsAndVouchersService : IReturnsAndVouchersService
             Narration: narration.Trim(),
             Lines:
             [
-                new("5100", amount, 0, Narration: narration.Trim()),       // Debit Expense
-                new(drAccount, 0, amount, Narration: narration.Trim())     // Credit Cash/Bank
+                new("5100", amount, 0, Description: narration.Trim()),       // Debit Expense
+                new(drAccount, 0, amount, Description: narration.Trim())     // Credit Cash/Bank
             ],
             ReferenceType: "ExpenseVoucher",
-            UserId: userId), ct);
+            CreatedByUserId: userId), ct);
     }
 
     public async Task<IReadOnlyList<JournalEntry>> GetRecentJournalEntriesAsync(

@@ -190,7 +190,7 @@ public sealed class SalesService : ISalesService
                         {
                             var batchMovement = await _inventory.RecordMovementAsync(new StockMovementRequest(
                                 request.BusinessId, request.BranchId, request.WarehouseId,
-                                product.Id, alloc.Batch.Id, StockMovementType.SaleInvoice,
+                                product.Id, alloc.Batch.Id, StockMovementType.Sale,
                                 -alloc.AllocatedQuantity, alloc.Batch.PurchaseCost,
                                 "SalesInvoice", invoice.Id, invoiceNumber,
                                 $"Sale to {customer.Name} (Batch {alloc.Batch.BatchNumber})",
@@ -206,7 +206,7 @@ public sealed class SalesService : ISalesService
                     {
                         var movement = await _inventory.RecordMovementAsync(new StockMovementRequest(
                             request.BusinessId, request.BranchId, request.WarehouseId,
-                            product.Id, null, StockMovementType.SaleInvoice,
+                            product.Id, null, StockMovementType.Sale,
                             -baseQty, product.PurchasePrice,
                             "SalesInvoice", invoice.Id, invoiceNumber,
                             "Sale to " + customer.Name,

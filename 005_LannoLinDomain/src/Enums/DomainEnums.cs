@@ -8,7 +8,7 @@ public enum BusinessType { Retail = 1, Wholesale = 2, Supermarket = 3, Pharmacy 
 public enum InventoryValuationMethod { WeightedAverage = 1, Fifo = 2 }
 public enum ProductType { Goods = 1, Service = 2, NonStock = 3, Bundle = 4 }
 public enum BatchStatus { Active = 1, Quarantined = 2, Expired = 3, Exhausted = 4 }
-public enum StockMovementType { Opening = 1, Purchase = 2, Sale = 3, SalesReturn = 4, PurchaseReturn = 5, AdjustmentIn = 6, AdjustmentOut = 7, Damaged = 8, Expired = 9, TransferIn = 10, TransferOut = 11 }
+public enum StockMovementType { Opening = 1, Purchase = 2, Sale = 3, SalesReturn = 4, PurchaseReturn = 5, AdjustmentIn = 6, AdjustmentOut = 7, Damaged = 8, Expired = 9, TransferIn = 10, TransferOut = 11, CancellationReversal = 12 }
 public enum SalesDocumentType { TaxInvoice = 1, BillOfSupply = 2, Quotation = 3, SalesOrder = 4, DeliveryChallan = 5, ProformaInvoice = 6, SalesReturn = 7, CreditNote = 8 }
 public enum PurchaseDocumentType { PurchaseOrder = 1, PurchaseInvoice = 2, PurchaseReceipt = 3, PurchaseReturn = 4, DebitNote = 5 }
 public enum PaymentMode { Cash = 1, BankTransfer = 2, Upi = 3, Card = 4, Cheque = 5, Credit = 6 }

@@ -1,0 +1,7 @@
+using LannoLin.Domain.Common;
+
+namespace LannoLin.Domain.Entities;
+
+public sealed class BankAccount : BusinessScopedEntity
+{
+}
