@@ -71,7 +71,7 @@ internal sealed class Ctx
             else
             {
                 var pts = new SKPoint[ws.Length];
-                for (int i = 0, px = 0; i < ws.Length; i++) pts[i] = new SKPoint(x + ws.Take(i).Sum() + gap * i, baseline);
+                for (var i = 0; i < ws.Length; i++) pts[i] = new SKPoint(i == 0 ? x : pts[i - 1].X + ws[i - 1] + gap, baseline);
                 using var blob = SKTextBlob.CreatePositioned(text, font, pts);
                 Canvas!.DrawText(blob, 0, 0, paint);
             }
@@ -202,7 +202,7 @@ internal sealed class Column : Node
         for (var i = 0; i < Items.Count; i++)
         {
             var ih = Items[i].Measure(x, w, Ctx.Inf).Height;
-            var (a, b) = y + ih <= h + Ctx.Eps ? (Items[i], null) : Items[i].Split(x, w, h - y);
+            var (a, b) = y + ih <= h + Ctx.Eps ? ((Node?)Items[i], (Node?)null) : Items[i].Split(x, w, h - y);
             if (a is not null) { first.Items.Add(a); x.Force = false; }
             if (b is null) { y += ih; continue; }
             var rest = new Column { Items = Items.Skip(i + 1).Prepend(b).ToList() };

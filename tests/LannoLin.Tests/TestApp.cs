@@ -2,6 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using LannoLin.Application;
 using LannoLin.Application.Services;
 using LannoLin.Database;
+using LannoLin.Infrastructure;
+using LannoLin.Infrastructure.Updates;
 using LannoLin.Domain.Enums;
 
 namespace LannoLin.Tests;
@@ -25,6 +27,7 @@ public sealed class TestApp : IAsyncDisposable
         var services = new ServiceCollection();
         services.AddEllaVanDatabase(app.DbPath);
         services.AddEllaVanApplication();
+        services.AddEllaVanInfrastructure(new AppPaths(app.Root) { DatabasePath = app.DbPath });
         app.Services = services.BuildServiceProvider();
         await app.Services.InitializeDatabaseAsync();
         return app;
