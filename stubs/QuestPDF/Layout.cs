@@ -346,19 +346,30 @@ internal sealed class TextNode : Node
             l.Asc = Math.Max(l.Asc, -m.Ascent);
             l.Desc = Math.Max(l.Desc, m.Descent);
         }
+        // A word wider than the whole line is cut into pieces that fit.
+        IEnumerable<string> Break(string word, TextStyle t)
+        {
+            var piece = "";
+            foreach (var r in word.EnumerateRunes())
+            {
+                if (piece.Length > 0 && x.Width(piece + r, t) > max + Ctx.Eps) { yield return piece; piece = ""; }
+                piece += r;
+            }
+            yield return piece;
+        }
         var line = NewLine();
         foreach (var span in Spans)
         {
             var t = Full(span);
             var text = span.Kind switch { 1 => $"{(x.Page > 0 ? x.Page : 99)}", 2 => $"{(x.Total > 0 ? x.Total : 99)}", _ => span.Text };
-            foreach (Match m in Regex.Matches(text, @"\n|[^\S\n]+|\S+"))
+            foreach (var word in Regex.Matches(text, @"\n|[^\S\n]+|\S+").SelectMany(m => Break(m.Value, t)))
             {
-                if (m.Value == "\n") { line = NewLine(); continue; }
-                var blank = char.IsWhiteSpace(m.Value[0]);
-                var w = x.Width(m.Value, t);
+                if (word == "\n") { line = NewLine(); continue; }
+                var blank = char.IsWhiteSpace(word[0]);
+                var w = x.Width(word, t);
                 if (!blank && line.W + w > max + Ctx.Eps && line.Parts.Any(p => !char.IsWhiteSpace(p.S[0]))) line = NewLine();
                 if (blank && line.Parts.Count == 0 && lines.Count > 1) continue;
-                line.Parts.Add((m.Value, t, w));
+                line.Parts.Add((word, t, w));
                 line.W += w;
                 Grow(line, t);
             }
