@@ -79,9 +79,10 @@ internal sealed class Ctx
         }
     }
 
-    public void Fill(SKRect r, string color)
+    // Thin rules are smoothed so they never vanish between pixels; fills are not, so neighbours leave no seam.
+    public void Fill(SKRect r, string color, bool smooth = true)
     {
-        using var paint = new SKPaint { Color = SKColor.Parse(color) };
+        using var paint = new SKPaint { Color = SKColor.Parse(color), IsAntialias = smooth };
         Canvas!.DrawRect(r, paint);
     }
 }
@@ -114,7 +115,7 @@ internal class Box : Node, IContainer
 
     public override void Draw(Ctx x, SKRect r)
     {
-        if (Bg is not null) x.Fill(r, Bg);
+        if (Bg is not null) x.Fill(r, Bg, false);
         Child?.Draw(x, new SKRect(r.Left + L, r.Top + T, r.Right - R, r.Bottom - B));
         if (BL > 0) x.Fill(new SKRect(r.Left, r.Top, r.Left + BL, r.Bottom), Bc);
         if (BT > 0) x.Fill(new SKRect(r.Left, r.Top, r.Right, r.Top + BT), Bc);
@@ -350,6 +351,7 @@ internal sealed class TextNode : Node
         IEnumerable<string> Break(string word, TextStyle t)
         {
             var piece = "";
+            if (x.Width(word, t) <= max + Ctx.Eps) { yield return word; yield break; }
             foreach (var r in word.EnumerateRunes())
             {
                 if (piece.Length > 0 && x.Width(piece + r, t) > max + Ctx.Eps) { yield return piece; piece = ""; }
