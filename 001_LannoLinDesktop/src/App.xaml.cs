@@ -12,7 +12,6 @@ using LannoLin.Desktop.Services;
 using LannoLin.Desktop.ViewModels;
 using LannoLin.Infrastructure;
 using LannoLin.Infrastructure.Backup;
-using LannoLin.Infrastructure.Licensing;
 using LannoLin.Infrastructure.Updates;
 using Microsoft.Win32;
 using Serilog;
@@ -99,9 +98,6 @@ public partial class App : System.Windows.Application
         services.AddEllaVanDatabase(DatabasePath);
         services.AddEllaVanApplication();
         services.AddEllaVanInfrastructure(new AppPaths(root) { DatabasePath = DatabasePath });
-        // The licence, update and bug-report server; the last registration is the one resolved.
-        if (configuration["LannoLin:ServerUrl"] is { Length: > 0 } serverUrl)
-            services.AddSingleton(new LicensingOptions { UseSystemMarkers = true, ServerUrl = serverUrl });
         services.AddSingleton<UpdateManager>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();

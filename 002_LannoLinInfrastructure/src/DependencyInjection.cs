@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using LannoLin.Application.Interfaces;
 using LannoLin.Infrastructure.Backup;
@@ -27,8 +28,9 @@ public static class DependencyInjection
         services.AddScoped<IMappedMigrationService, MappedMigrationService>();
         services.AddScoped<ITallyXmlMigrationAdapter, TallyXmlMigrationAdapter>();
         // A single options instance is shared by every consumer, including the update and
-        // bug-report factories below.
-        services.AddSingleton(new LicensingOptions { UseSystemMarkers = true });
+        // bug-report factories below. The Desktop's appsettings key LannoLin:ServerUrl, when set, points it at a server.
+        services.AddSingleton(sp => sp.GetService<IConfiguration>()?["LannoLin:ServerUrl"] is { Length: > 0 } url
+            ? new LicensingOptions { UseSystemMarkers = true, ServerUrl = url } : new LicensingOptions { UseSystemMarkers = true });
         services.AddScoped<ILicenseService, OfflineLicenseService>();
         services.AddScoped<ILicenseGate, LicenseGate>();
         // A factory is used so the final constructor argument can be passed as null;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace LannoLin.Tests;
 
-public sealed class GstEngineTests
+public sealed class GstTaxEngineTests
 {
     private readonly GstEngine _gst = new();
 

@@ -44,11 +44,14 @@ public sealed class TestApp : IAsyncDisposable
     public static InitialSetupRequest IndiaSetup() => new(
         "Asha Traders", "", BusinessType.Retail, "General", "Asha", "1 MG Road", "Karnataka", "29", "Bengaluru",
         "560001", "9800000000", "asha@example.com", true, "29ABCDE1234F1Z5", "ABCDE1234F",
-        new DateOnly(2026, 4, 1), new DateOnly(2027, 3, 31), "INV", "Admin", AdminPassword);
+        FyStart, FyStart.AddYears(1).AddDays(-1), "INV", "Admin", AdminPassword);
+
+    /// <summary>The Indian financial year (April to March) that holds today, so today's flows fall in it.</summary>
+    private static DateOnly FyStart => new(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
 
     public static InitialSetupRequest UsSetup() => new(
         "Lone Star Goods", "", BusinessType.Retail, "General", "Sam", "1 Main St", "Texas", "TX", "Travis",
-        "78701", "5125550100", "sam@example.com", false, "", "", new DateOnly(2026, 1, 1), new DateOnly(2026, 12, 31),
+        "78701", "5125550100", "sam@example.com", false, "", "", new DateOnly(DateTime.Today.Year, 1, 1), new DateOnly(DateTime.Today.Year, 12, 31),
         "INV", "admin", AdminPassword, TaxRegime.UsSalesTax, "12-3456789",
         new UsTaxLocationInput("Austin", "Travis", "Austin", 6.25m, 0m, 1m, 1m));
 

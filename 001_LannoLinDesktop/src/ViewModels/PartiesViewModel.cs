@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using Microsoft.Extensions.DependencyInjection;
+using LannoLin.Application.Engines;
 using LannoLin.Application.Services;
 using LannoLin.Domain.Entities;
 using LannoLin.Domain.Enums;
@@ -267,10 +268,11 @@ public sealed class PartiesViewModel : BaseViewModel
             using var scope = _services.CreateScope();
             var party = scope.ServiceProvider.GetRequiredService<IPartyService>();
             // GSTIN is sent as null under the US regime, and exemption is only passed as true for
-            // US businesses. The party takes the business's own state name and code, and the last
-            // argument opens it with a 0 balance.
+            // US businesses. The state code comes from the GSTIN when one can be extracted, else
+            // the business's; the last argument opens the party with a 0 balance.
+            var gst = scope.ServiceProvider.GetRequiredService<IGstEngine>();
             var customer = await party.CreateCustomerAsync(_ctx.Business.Id, PartyName, PartyMobile, IsUs ? null : PartyGstin,
-                PartyAddress, _ctx.Business.StateName, _ctx.Business.StateCode, 0m, isSalesTaxExempt: IsUs && PartyIsTaxExempt, taxExemptionCertificate: PartyExemptionCertificate);
+                PartyAddress, _ctx.Business.StateName, gst.ExtractStateCodeFromGstin(IsUs ? string.Empty : PartyGstin) ?? _ctx.Business.StateCode, 0m, isSalesTaxExempt: IsUs && PartyIsTaxExempt, taxExemptionCertificate: PartyExemptionCertificate);
             Feedback = $"Customer '{customer.Name}' added.";
             _notify(Feedback);
             // The form is cleared before reloading, so LoadAsync finds no prior selection and the
@@ -287,8 +289,9 @@ public sealed class PartiesViewModel : BaseViewModel
         {
             using var scope = _services.CreateScope();
             var party = scope.ServiceProvider.GetRequiredService<IPartyService>();
+            var gst = scope.ServiceProvider.GetRequiredService<IGstEngine>();
             var supplier = await party.CreateSupplierAsync(_ctx.Business.Id, PartyName, PartyMobile, IsUs ? null : PartyGstin,
-                PartyAddress, _ctx.Business.StateName, _ctx.Business.StateCode);
+                PartyAddress, _ctx.Business.StateName, gst.ExtractStateCodeFromGstin(IsUs ? string.Empty : PartyGstin) ?? _ctx.Business.StateCode);
             Feedback = $"Supplier '{supplier.Name}' added.";
             _notify(Feedback);
             ClearForm();

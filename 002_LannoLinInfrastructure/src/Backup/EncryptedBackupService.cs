@@ -40,11 +40,11 @@ public sealed class EncryptedBackupService : IBackupService
 
         Directory.CreateDirectory(backupDirectory);
 
-        // Second-level timestamps name both temp files and the backup; two backups in the same
-        // second overwrite the same final file.
+        // Temp files get unique names, as backups of other databases may run at once; the backup
+        // is named by the second, so two backups in the same second overwrite the same final file.
         var timestamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
-        var tempSnapshot = Path.Combine(Path.GetTempPath(), $"lannolin_snap_{timestamp}.db");
-        var tempZip = Path.Combine(Path.GetTempPath(), $"lannolin_snap_{timestamp}.zip");
+        var tempSnapshot = Path.Combine(Path.GetTempPath(), $"lannolin_snap_{Guid.NewGuid():N}.db");
+        var tempZip = Path.ChangeExtension(tempSnapshot, ".zip");
         var finalEncName = $"LannoLin_Backup_{timestamp}.rsbkp";
         var finalEncPath = Path.Combine(backupDirectory, finalEncName);
 

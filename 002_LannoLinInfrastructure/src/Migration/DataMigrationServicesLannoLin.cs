@@ -167,13 +167,13 @@ public sealed class TallyXmlMigrationAdapter : ITallyXmlMigrationAdapter
     }
 
     /// <summary>
-    /// Reads the first space-separated token, so "25 Nos" gives 25. Blank or unparsable input gives
-    /// 0, and the sign is dropped, so "-10" gives 10.
+    /// Reads the first token before a space or '/', so "25 Nos" gives 25 and "120.00/Nos" gives 120.
+    /// Blank or unparsable input gives 0, and the sign is dropped, so "-10" gives 10.
     /// </summary>
     private static decimal ParseTallyDecimal(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return 0m;
-        var part = raw.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+        var part = raw.Trim().Split([' ', '/'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         return decimal.TryParse(part, out var val) ? Math.Abs(val) : 0m;
     }
 }

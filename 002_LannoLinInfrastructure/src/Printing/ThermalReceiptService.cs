@@ -32,9 +32,8 @@ public sealed class ThermalReceiptService : IThermalReceiptService
         sb.AppendLine(Center($"Ph: {business.Mobile}", maxChars));
         sb.AppendLine(divider);
 
-        // Invoice numbers longer than 16 characters are not cut and push the date past the paper
-        // width.
-        sb.AppendLine($"Inv: {invoice.InvoiceNumber,-16} Date: {invoice.InvoiceDate.ToString(isUsReceipt ? "MM/dd/yy" : "dd-MM-yy", System.Globalization.CultureInfo.InvariantCulture)}");
+        // A long invoice number is not cut and pushes the date past the paper width.
+        sb.AppendLine(PadLeftRight($"Inv: {invoice.InvoiceNumber}", $"Date: {invoice.InvoiceDate.ToString(isUsReceipt ? "MM/dd/yy" : "dd-MM-yy", System.Globalization.CultureInfo.InvariantCulture)}", maxChars));
         // Six characters are reserved for the "Cust: " prefix.
         sb.AppendLine($"Cust: {Truncate(invoice.Customer?.Name ?? "Walk-in", maxChars - 6)}");
         sb.AppendLine(divider);
