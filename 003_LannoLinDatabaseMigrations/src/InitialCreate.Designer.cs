@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace LannoLin.Database.Migrations
 {
     [DbContext(typeof(EllaVanDbContext))]
-    [Migration("20261214093636_InitialCreate")]
+    [Migration("20261214094924_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -1940,9 +1940,6 @@ namespace LannoLin.Database.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("CreatedAtUtc")
-                        .HasColumnType("TEXT");
-
-                    b.Property<DateTime?>("EndedAtUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("IsActive")

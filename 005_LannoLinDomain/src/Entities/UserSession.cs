@@ -6,6 +6,5 @@ public sealed class UserSession : BusinessScopedEntity
 {
     public Guid UserId { get; set; }
     public DateTime StartedAtUtc { get; set; }
-    public DateTime? EndedAtUtc { get; set; }
     public bool IsActive { get; set; }
 }
