@@ -12,8 +12,6 @@ namespace LannoLin.Tests;
 /// <summary>Product, party, purchase and sale calls in the forms the Desktop pages use.</summary>
 internal static class Shop
 {
-    public static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);
-
     public static async Task<Product> AddProductAsync(TestApp app, string sku, decimal opening = 0m, bool batches = false,
         DateOnly? expiry = null, decimal gst = 18m, bool exempt = false)
     {
@@ -33,17 +31,14 @@ internal static class Shop
     public static Task<PurchaseInvoice> BuyAsync(TestApp app, Guid supplierId, Product p, decimal qty, string? batch = null, DateOnly? expiry = null, decimal paid = 0m) =>
         app.Get<IPurchaseService>().FinalizePurchaseAsync(new CreatePurchaseRequest(
             app.Ctx.Business.Id, app.Ctx.DefaultBranch.Id, app.Ctx.DefaultWarehouse.Id, app.Ctx.CurrentFinancialYear.Id,
-            supplierId, "SUP-1", Today, null, 0m, 0m, paid, PaymentMode.Cash, null,
+            supplierId, "SUP-1", Flows.Today, null, 0m, 0m, paid, PaymentMode.Cash, null,
             [new PurchaseLineInput(p.Id, p.BaseUnitId, qty, 0m, 40m, p.Mrp, 0m, batch, null, expiry)]));
 
     public static CreateSaleRequest Sale(TestApp app, Guid customerId, decimal paid, PaymentMode mode, params SalesLineInput[] lines) => new(
         app.Ctx.Business.Id, app.Ctx.DefaultBranch.Id, app.Ctx.DefaultWarehouse.Id, app.Ctx.CurrentFinancialYear.Id,
-        customerId, SalesDocumentType.TaxInvoice, Today, null, 0m, paid, mode, null, lines);
+        customerId, SalesDocumentType.TaxInvoice, Flows.Today, null, 0m, paid, mode, null, lines);
 
     public static SalesLineInput Line(Product p, decimal qty) => new(p.Id, p.BaseUnitId, qty, 100m, 0m);
-
-    public static Task<decimal> StockAsync(TestApp app, Guid productId) =>
-        app.Get<IEllaVanDbContext>().StockBalances.Where(b => b.ProductId == productId).Select(b => b.QuantityOnHand).SingleAsync();
 
     /// <summary>Journal lines of the entries referring to refId, as (account code, debit, credit).</summary>
     public static async Task<List<(string Code, decimal Dr, decimal Cr)>> JournalAsync(TestApp app, Guid refId) =>
@@ -62,7 +57,7 @@ public sealed class ProductsPartiesPurchasesTests
     {
         await using var app = await TestApp.WithBusinessAsync();
         var biz = app.Ctx.Business.Id;
-        var p = await Shop.AddProductAsync(app, "soap-1", 10m, batches: true, expiry: Shop.Today.AddMonths(6));
+        var p = await Shop.AddProductAsync(app, "soap-1", 10m, batches: true, expiry: Flows.Today.AddMonths(6));
         var batch = await app.Get<IEllaVanDbContext>().StockBatches.SingleAsync(b => b.ProductId == p.Id);
         Assert.Equal(("OPN-soap-1", 10m), (batch.BatchNumber, batch.AvailableQuantity));
         Assert.Equal([("1200", 500m, 0m), ("3090", 0m, 500m)], await Shop.JournalAsync(app, p.Id));
@@ -82,7 +77,7 @@ public sealed class ProductsPartiesPurchasesTests
             delta >= 0 ? StockMovementType.AdjustmentIn : StockMovementType.AdjustmentOut, reason, user);
         await Adjust(5m, admin);
         await Adjust(-3m, admin);
-        Assert.Equal(12m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(12m, await Flows.StockAsync(app, p.Id));
         var adjustments = await app.Get<IEllaVanDbContext>().JournalEntries.Where(j => j.VoucherType == VoucherType.StockAdjustment)
             .SelectMany(j => j.Lines).Select(l => new { l.Account.Code, l.DebitAmount }).Where(l => l.DebitAmount > 0).ToListAsync();
         Assert.Equal(["1200", "5200"], adjustments.Select(a => a.Code).Order());
@@ -92,7 +87,7 @@ public sealed class ProductsPartiesPurchasesTests
         Assert.Equal("INV_ADJ_REASON_REQUIRED", (await Assert.ThrowsAsync<DomainException>(() => Adjust(1m, admin, " "))).Code);
         Assert.Equal("PROD_DUPLICATE_SKU", (await Assert.ThrowsAsync<DomainException>(() => Shop.AddProductAsync(app, "SOAP-1"))).Code);
         await Assert.ThrowsAsync<InsufficientStockException>(() => Adjust(-50m, admin));
-        Assert.Equal(12m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(12m, await Flows.StockAsync(app, p.Id));
     }
 
     [Fact]
@@ -141,14 +136,14 @@ public sealed class ProductsPartiesPurchasesTests
         await using var app = await TestApp.WithBusinessAsync();
         var p = await Shop.AddProductAsync(app, "MED-1", batches: true);
         var s = await Shop.AddSupplierAsync(app);
-        var expiry = Shop.Today.AddMonths(9);
+        var expiry = Flows.Today.AddMonths(9);
         var pur = await Shop.BuyAsync(app, s.Id, p, 10m, "B-77", expiry, paid: 100m);
 
         Assert.Equal((36m, 36m, 0m, 472m, 372m), (pur.CgstAmount, pur.SgstAmount, pur.IgstAmount, pur.GrandTotal, pur.BalanceAmount));
         Assert.StartsWith("PUR-", pur.PurchaseNumber);
         var batch = await app.Get<IEllaVanDbContext>().StockBatches.SingleAsync(b => b.ProductId == p.Id);
         Assert.Equal(("B-77", (DateOnly?)expiry, 10m, 40m), (batch.BatchNumber, batch.ExpiryDate, batch.AvailableQuantity, batch.PurchaseCost));
-        Assert.Equal(10m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(10m, await Flows.StockAsync(app, p.Id));
         Assert.Equal(372m, (await app.Get<IEllaVanDbContext>().Suppliers.SingleAsync(x => x.Id == s.Id)).CurrentBalance);
         Assert.Equal([("1010", 0m, 100m), ("1200", 400m, 0m), ("1310", 36m, 0m), ("1320", 36m, 0m), ("2010", 0m, 372m)],
             await Shop.JournalAsync(app, pur.Id));
@@ -159,7 +154,7 @@ public sealed class ProductsPartiesPurchasesTests
         Assert.Equal("SUP_NOT_FOUND", (await Assert.ThrowsAsync<DomainException>(() => Shop.BuyAsync(app, p.Id, p, 1m))).Code);
         var empty = await Assert.ThrowsAsync<DomainException>(() => app.Get<IPurchaseService>().FinalizePurchaseAsync(new CreatePurchaseRequest(
             app.Ctx.Business.Id, app.Ctx.DefaultBranch.Id, app.Ctx.DefaultWarehouse.Id, app.Ctx.CurrentFinancialYear.Id,
-            s.Id, "X", Shop.Today, null, 0m, 0m, 0m, PaymentMode.Cash, null, [])));
+            s.Id, "X", Flows.Today, null, 0m, 0m, 0m, PaymentMode.Cash, null, [])));
         Assert.Equal("PUR_NO_ITEMS", empty.Code);
     }
 }

@@ -27,7 +27,7 @@ public sealed class SalesTests
         Assert.Equal(("INV-00002", true, true, 0m, 18m, 118m), (credit.InvoiceNumber, credit.IsInterState, credit.IsB2B, credit.CgstAmount, credit.IgstAmount, credit.BalanceAmount));
         Assert.Contains(("1100", 118m, 0m), await Shop.JournalAsync(app, credit.Id));
         Assert.Equal(118m, (await app.Get<IEllaVanDbContext>().Customers.SingleAsync(c => c.Id == buyer.Id)).CurrentBalance);
-        Assert.Equal(17m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(17m, await Flows.StockAsync(app, p.Id));
 
         var ex = await Assert.ThrowsAsync<InsufficientStockException>(() => sales.FinalizeSaleAsync(Shop.Sale(app, walkIn.Id, 0m, PaymentMode.Cash, Shop.Line(p, 18m))));
         Assert.Equal(17m, ex.AvailableQuantity);
@@ -59,10 +59,10 @@ public sealed class SalesTests
     {
         await using var app = await TestApp.WithBusinessAsync();
         var sales = app.Get<ISalesService>();
-        var p = await Shop.AddProductAsync(app, "SYR-1", 5m, batches: true, expiry: Shop.Today.AddDays(-1));
+        var p = await Shop.AddProductAsync(app, "SYR-1", 5m, batches: true, expiry: Flows.Today.AddDays(-1));
         var s = await Shop.AddSupplierAsync(app);
-        await Shop.BuyAsync(app, s.Id, p, 4m, "LATE", Shop.Today.AddDays(90));
-        await Shop.BuyAsync(app, s.Id, p, 3m, "SOON", Shop.Today.AddDays(30));
+        await Shop.BuyAsync(app, s.Id, p, 4m, "LATE", Flows.Today.AddDays(90));
+        await Shop.BuyAsync(app, s.Id, p, 3m, "SOON", Flows.Today.AddDays(30));
         var walkIn = (await app.Get<IPartyService>().GetCustomersAsync(app.Ctx.Business.Id))[0];
 
         var sale = await sales.FinalizeSaleAsync(Shop.Sale(app, walkIn.Id, 0m, PaymentMode.Credit, Shop.Line(p, 5m)));
@@ -73,7 +73,7 @@ public sealed class SalesTests
         Assert.Equal("LATE:2:Active OPN-SYR-1:5:Active SOON:0:Exhausted", string.Join(" ", left.Select(b => $"{b.BatchNumber}:{b.AvailableQuantity:0}:{b.Status}")));
 
         // 7 units remain on hand, but 5 of them sit in the expired batch.
-        Assert.Equal(7m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(7m, await Flows.StockAsync(app, p.Id));
         var ex = await Assert.ThrowsAsync<InsufficientStockException>(() => sales.FinalizeSaleAsync(Shop.Sale(app, walkIn.Id, 0m, PaymentMode.Credit, Shop.Line(p, 3m))));
         Assert.Equal(2m, ex.AvailableQuantity);
         var expired = await app.Get<IEllaVanDbContext>().StockBatches.SingleAsync(b => b.BatchNumber == "OPN-SYR-1");
@@ -92,7 +92,7 @@ public sealed class SalesTests
         var held = await sales.HoldSaleAsync(Shop.Sale(app, walkIn.Id, 0m, PaymentMode.Cash, new SalesLineInput(p.Id, p.BaseUnitId, 2m, 50m, 10m)));
         var listed = Assert.Single(await app.Get<ISalesService>().GetHeldSalesAsync(app.Ctx.Business.Id));
         Assert.Equal((held.Id, 90m, "Item RICE-1"), (listed.Id, listed.GrandTotal, Assert.Single(listed.Items).Product!.Name));
-        Assert.Equal(5m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(5m, await Flows.StockAsync(app, p.Id));
 
         await app.Get<ISalesService>().DeleteHeldSaleAsync(held.Id);
         Assert.Empty(await app.Get<ISalesService>().GetHeldSalesAsync(app.Ctx.Business.Id));
@@ -104,7 +104,7 @@ public sealed class SalesTests
     public async Task CancellingASaleRestoresStockReversesTheJournalAndCannotRepeat()
     {
         await using var app = await TestApp.WithBusinessAsync();
-        var p = await Shop.AddProductAsync(app, "OIL-1", 6m, batches: true, expiry: Shop.Today.AddMonths(3));
+        var p = await Shop.AddProductAsync(app, "OIL-1", 6m, batches: true, expiry: Flows.Today.AddMonths(3));
         var buyer = await Shop.AddCustomerAsync(app, "Ravi", null, "29");
         var sale = await app.Get<ISalesService>().FinalizeSaleAsync(Shop.Sale(app, buyer.Id, 0m, PaymentMode.Credit, Shop.Line(p, 4m)));
 
@@ -115,7 +115,7 @@ public sealed class SalesTests
         var cancelled = await app.Get<ISalesService>().CancelSaleAsync(sale.Id, " Wrong item ", await Shop.AdminIdAsync(app));
         Assert.Equal((DocumentStatus.Cancelled, "Wrong item"), (cancelled.Status, cancelled.CancellationReason));
         var db = app.Get<IEllaVanDbContext>();
-        Assert.Equal(6m, await Shop.StockAsync(app, p.Id));
+        Assert.Equal(6m, await Flows.StockAsync(app, p.Id));
         Assert.Equal(6m, (await db.StockBatches.SingleAsync(b => b.ProductId == p.Id)).AvailableQuantity);
         Assert.Equal(0m, (await db.Customers.SingleAsync(c => c.Id == buyer.Id)).CurrentBalance);
         var journal = await db.JournalEntries.SingleAsync(j => j.Id == sale.JournalEntryId);
