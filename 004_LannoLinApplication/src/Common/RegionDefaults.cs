@@ -18,7 +18,7 @@ public static class RegionDefaults
     /// </summary>
     public static string CultureName(TaxRegime regime) => regime switch
     {
-        TaxRegime.UsSalesTax   => "en-US",
+        TaxRegime.UsSalesTax     => "en-US",
         _                        => "en-IN",   // every other regime defaults to Indian formatting
     };
 
@@ -28,7 +28,7 @@ public static class RegionDefaults
     /// </summary>
     public static string CurrencyCode(TaxRegime regime) => regime switch
     {
-        TaxRegime.UsSalesTax => "USD",
+        TaxRegime.UsSalesTax   => "USD",
         _                      => "INR",
     };
 
@@ -38,13 +38,13 @@ public static class RegionDefaults
     /// </summary>
     public static string CurrencySymbol(TaxRegime regime) => regime switch
     {
-        TaxRegime.UsSalesTax => "$",
+        TaxRegime.UsSalesTax   => "$",
         _                      => "₹",
     };
 
     public static string CountryName(TaxRegime regime) => regime switch
     {
-        TaxRegime.UsSalesTax => "United States",
+        TaxRegime.UsSalesTax   => "United States",
         _                      => "India",
     };
 }
